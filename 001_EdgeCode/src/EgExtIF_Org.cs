@@ -2,7 +2,7 @@ using RTedge;
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using static ExtCommon;
+using ExtCommon;
 
 namespace EdgeCode
 {
@@ -62,7 +62,7 @@ namespace EdgeCode
 
         public EgDevDesc                    pDevDesc;           // Unified driver device descriptor. For ChkConnection and handler notification
         public System.Reflection.Assembly   hDllLib;
-        public Object                       dyClass;
+        public dynamic                      dyClass;
         public Type                         ClassType;
         public System.Reflection.MethodInfo DLLHiClassInit;
         public System.Reflection.MethodInfo DLLHiInit;

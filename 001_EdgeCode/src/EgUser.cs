@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Documents;
 using RTedge;
 
 namespace EdgeCode
@@ -90,7 +88,7 @@ namespace EdgeCode
                     return 16;
                 }
 
-                ret = EGFWDESC.dyClass.HiInit(ApiName, ref Status, dwTimeout);
+                ret = (int)EGFWDESC.dyClass.HiInit(ApiName, ref Status, dwTimeout);
                 // Only 16 is treated as failure; any other value from the library is passed back
                 // as success and the connection callbacks are still registered.
                 if (ret == 16)
@@ -140,7 +138,7 @@ namespace EdgeCode
 
                 // The local Status, not the caller's dwStatus, receives the library status, so the
                 // caller's ref value is left unchanged by open.
-                ret = EGFWDESC.dyClass.HiOpen(ref Status, dwTimeout);
+                ret = (int)EGFWDESC.dyClass.HiOpen(ref Status, dwTimeout);
 
                 if (ret == 16)
                 {
@@ -190,7 +188,7 @@ namespace EdgeCode
                     return 16;
                 }
 
-                ret = EGFWDESC.dyClass.HiClose(ref Status);
+                ret = (int)EGFWDESC.dyClass.HiClose(ref Status);
 
                 EGAPI.EGFW.PrintLog(edge_FW.EG_LOG_OPE, "CB_CLOSE End. Status[{0}H] API Status[{1}H]", ret.ToString("x8"), Status.ToString("x8"));
                 return ret;
@@ -227,7 +225,7 @@ namespace EdgeCode
 
                 // The port offset, not the tag reference, selects the address; tagref is not
                 // passed to the library.
-                return EGFWDESC.dyClass.HiRead(woID, egio.Offset, readsize, ref pData, buffsize, dwTimeout, ref dwStatus);
+                return (int)EGFWDESC.dyClass.HiRead(woID, egio.Offset, (uint)readsize, ref pData, (uint)buffsize, dwTimeout, ref dwStatus);
 
             }
             catch (Exception ex)
@@ -253,7 +251,7 @@ namespace EdgeCode
                     return 16;
                 }
 
-                return EGFWDESC.dyClass.HiReadEx(usID, tagRefs_IN, IndexTagRef, tagRef_IN_IOPorts, IndexIOPort, dwTimeout, ref dwStatus);
+                return (int)EGFWDESC.dyClass.HiReadEx(usID, tagRefs_IN, IndexTagRef, tagRef_IN_IOPorts, IndexIOPort, dwTimeout, ref dwStatus);
 
             }
             catch (Exception ex)
@@ -279,7 +277,7 @@ namespace EdgeCode
                     return 16;
                 }
 
-                return EGFWDESC.dyClass.HiReadExAll(usID, tagRefs_IN, tagRef_IN_IOPorts, dwTimeout, ref dwStatus);
+                return (int)EGFWDESC.dyClass.HiReadExAll(usID, tagRefs_IN, tagRef_IN_IOPorts, dwTimeout, ref dwStatus);
 
             }
             catch (Exception ex)
@@ -312,7 +310,7 @@ namespace EdgeCode
 
                 // pData is passed by ref to the library, so any array it assigns replaces only the
                 // local reference and is not seen by the caller.
-                return EGFWDESC.dyClass.HiWrite(usID, egIoPort.Offset, size, ref pData, dwTimeout, ref dwStatus);
+                return (int)EGFWDESC.dyClass.HiWrite(usID, egIoPort.Offset, (uint)size, ref pData, dwTimeout, ref dwStatus);
             }
             catch (Exception ex)
             {
@@ -337,7 +335,7 @@ namespace EdgeCode
                     return 16;
                 }
 
-                return EGFWDESC.dyClass.HiWriteEx(usID, tagRefs_OUT, IndexTagRef, tagRef_OUT_IOPorts, IndexIOPort, dwTimeout, ref dwStatus);
+                return (int)EGFWDESC.dyClass.HiWriteEx(usID, tagRefs_OUT, IndexTagRef, tagRef_OUT_IOPorts, IndexIOPort, dwTimeout, ref dwStatus);
             }
             catch (Exception ex)
             {
@@ -362,7 +360,7 @@ namespace EdgeCode
                     return 16;
                 }
 
-                return EGFWDESC.dyClass.HiWriteExAll(usID, tagRefs_OUT, tagRef_OUT_IOPorts, dwTimeout, ref dwStatus);
+                return (int)EGFWDESC.dyClass.HiWriteExAll(usID, tagRefs_OUT, tagRef_OUT_IOPorts, dwTimeout, ref dwStatus);
             }
             catch (Exception ex)
             {
@@ -401,7 +399,7 @@ namespace EdgeCode
                         // the same loaded library for this choice to hold.
                         if (EGFWDESC.DLLHiReConnect != null)
                         {
-                            ret = EGFWDESC.dyClass.HiReConnect(ref dwStatus, dwTimeout);
+                            ret = (int)EGFWDESC.dyClass.HiReConnect(ref dwStatus, dwTimeout);
                         }
                         else
                         {

@@ -13,6 +13,8 @@ namespace eWrap
         public const uint CB_STS_OK = 0x00000000;
         public const uint CB_STS_ERROR = 0x00000001;
         public const uint CB_STS_FATALERR = 0x00000010;
+        // Error and fatal together, so the service sees bit 16 on it.
+        public const uint EG_STS_BTH_ERR = CB_STS_ERROR | CB_STS_FATALERR;
 
         /// <summary>
         /// Plugin status codes. Keep them at or above 0x80000000 so that fnRetValue treats them as
