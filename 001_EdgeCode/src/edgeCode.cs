@@ -732,9 +732,9 @@ namespace EdgeCode
 							PortIndex = (int)EGAPI.EGFW.tagRef_OUT_IOPortList[i].Index;
 						}
 
-						// The write goes out when OutputDifferentFlag is 0 or when woVal equals
-						// the last value sent. OldVal is then updated.
-						if ((STATE.OutputDifferentFlag == 0) || eWrapCls.fnIsEqualObj(woVal, EGAPI.EGFW.tagRef_OUT_List[PortIndex].OldVal))
+						// The write goes out when OutputDifferentFlag is 0 or when woVal differs
+						// from the last value sent. OldVal is then updated.
+						if ((STATE.OutputDifferentFlag == 0) || !eWrapCls.fnIsEqualObj(woVal, EGAPI.EGFW.tagRef_OUT_List[PortIndex].OldVal))
 						{
 							status |= m_cbWrite((ushort)trdInfo.usID, EGAPI.EGFW.tagRef_OUT_List[PortIndex], woVal, bit_size, EGAPI.EGFW.tagRef_OUT_IOPortList[i], STATE.Timeout, ref dwErrorStatus);
 							fnTagWriteOutThreadLastErr(trdInfo.usID, dwErrorStatus);

@@ -57,12 +57,9 @@ public partial class MainWindow : Window
         if (RxRunning)
             return;
 
+        RxRunning = true;
         Task.Run(() =>
         {
-            // Set inside the task, so two quick clicks can both pass the RxRunning check before
-            // either task sets it and start two reads.
-            RxRunning = true;
-
             while (true)
             {
                 byte[] dstBuffer = new byte[2000];
