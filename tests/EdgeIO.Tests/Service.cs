@@ -19,6 +19,8 @@ namespace EdgeIO.Tests
         public readonly int InitResult;
         public readonly ManualResetEventSlim Ended = new ManualResetEventSlim();
         private readonly string configPath = Path.GetTempFileName();
+        private readonly StringWriter log = new StringWriter();
+        private readonly TextWriter stdout = Console.Out, stderr = Console.Error;
 
         public const string Indicators =
             "tag SERVICE.{0}.Status USINT\ntag SERVICE.{0}.Error BOOL\ntag SERVICE.{0}.Run BOOL\ntag SERVICE.{0}.Live UDINT\n";
@@ -27,12 +29,20 @@ namespace EdgeIO.Tests
         {
             File.WriteAllText(configPath, "service " + service + "\n" + string.Format(Indicators, service) + config.Replace("{S}", service));
             Environment.SetEnvironmentVariable("EDGE_CONFIG", configPath);
+            Console.SetOut(TextWriter.Synchronized(log));
+            Console.SetError(Console.Out);
             // As in the console program, no synchronization context: xunit's would wait for the
             // service's async void workers, which run until the service is released.
             SynchronizationContext context = SynchronizationContext.Current;
             SynchronizationContext.SetSynchronizationContext(null);
             InitResult = Program.Start(driver == null ? new string[0] : new[] { driver }, Ended.Set, out Edge);
             SynchronizationContext.SetSynchronizationContext(context);
+        }
+
+        /// <summary>What the service and the runtime logged so far.</summary>
+        public string Log
+        {
+            get { lock (Console.Out) return log.ToString(); }
         }
 
         public object Tag(string name)
@@ -66,6 +76,8 @@ namespace EdgeIO.Tests
         {
             if (!Ended.IsSet) Command(101);
             File.Delete(configPath);
+            Console.SetOut(stdout);
+            Console.SetError(stderr);
         }
     }
 }
