@@ -268,7 +268,7 @@ namespace eWrap
                     ResIndex = tagRef_OUT_IOPorts[j].Index;
 
                     // ポートが有効に指定されているか
-                    if (tagRef_OUT_IOPorts[ResIndex].IsValied == 1)
+                    if (tagRef_OUT_IOPorts[j].IsValied == 1)
                     {
                         IsIOPortValied = true;
                     }

@@ -25,6 +25,13 @@ namespace EdgeIO.Tests
         public const string Indicators =
             "tag SERVICE.{0}.Status USINT\ntag SERVICE.{0}.Error BOOL\ntag SERVICE.{0}.Run BOOL\ntag SERVICE.{0}.Live UDINT\n";
 
+        static Service()
+        {
+            // The service keeps its cycle and connection-check loops on pool threads for good; the
+            // services of earlier tests are released, but a small pool grows slowly.
+            ThreadPool.SetMinThreads(16, 16);
+        }
+
         public Service(string driver, string service, string config)
         {
             File.WriteAllText(configPath, "service " + service + "\n" + string.Format(Indicators, service) + config.Replace("{S}", service));

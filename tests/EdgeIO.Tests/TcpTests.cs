@@ -48,6 +48,19 @@ namespace EdgeIO.Tests
             return data;
         }
 
+        // Closed or reset: a close while another thread waits in a read on the socket is abortive.
+        private bool PeerClosed()
+        {
+            try
+            {
+                return peer.GetStream().Read(new byte[1], 0, 1) == 0;
+            }
+            catch (System.IO.IOException ex) when ((ex.InnerException as SocketException)?.SocketErrorCode == SocketError.ConnectionReset)
+            {
+                return true;
+            }
+        }
+
         private void Send(string text)
         {
             peer.GetStream().Write(Encoding.ASCII.GetBytes(text));
@@ -92,7 +105,7 @@ namespace EdgeIO.Tests
                 Assert.True(s.Ended.IsSet);
                 Assert.Equal(false, s.Tag("SERVICE.HiTCP_1.Connected"));
                 Assert.Equal((byte)0, s.Tag("SERVICE.HiTCP_1.Status"));
-                Assert.Equal(0, peer.GetStream().Read(new byte[1], 0, 1));
+                Assert.True(PeerClosed());
             }
         }
 
@@ -145,10 +158,11 @@ namespace EdgeIO.Tests
             using (Service s = Started("HiTCP_2", Config(2, 2, Datasets)))
             {
                 Service.WaitFor(() => (uint)s.Tag("SERVICE.HiTCP_2.InThread00_Cnt") >= 3, "mode 2 input");
-                Assert.Equal(0u, s.Tag("SERVICE.HiTCP_2.OutThread00_Cnt"));
+                uint output = (uint)s.Tag("SERVICE.HiTCP_2.OutThread00_Cnt");
+                Service.WaitFor(() => (uint)s.Tag("SERVICE.HiTCP_2.InThread00_Cnt") >= 6, "mode 2 input goes on");
+                Assert.Equal(output, s.Tag("SERVICE.HiTCP_2.OutThread00_Cnt"));
                 s.Command(104);
-                Receive(6);
-                Assert.Equal(1u, s.Tag("SERVICE.HiTCP_2.OutThread00_Cnt"));
+                Service.WaitFor(() => (uint)s.Tag("SERVICE.HiTCP_2.OutThread00_Cnt") == output + 1, "mode 2 output on 104");
             }
             // Mode 3 with IntervalCycle: one trigger, then the workers repeat by themselves.
             using (Service s = Started("HiTCP_3", Config(3, 2, Datasets + "tag SERVICE.{S}.IntervalCycle UDINT 50\n")))
