@@ -396,23 +396,17 @@ namespace RTedge
         /// <summary>Fills the member tags in order from the bytes.</summary>
         public int EgDatasetSetBinary(string name, byte[] data, uint size)
         {
-            List<Tag> members;
-            if (!datasets.TryGetValue(name, out members)) return EG_RETURN_NOTFOUND;
-            if (size < EgDatasetGetSize(name) || data.Length < size) return (int)edge_FW.EG_RETURN_PARAMERTER_ERROR;
-            lock (tagLock)
-            {
-                int offset = 0;
-                foreach (Tag m in members)
-                {
-                    m.Value = egCommonFunc.GetTagAnyData(data.Skip(offset).Take(m.Size).ToArray(), m.Type, 0);
-                    offset += m.Size;
-                }
-            }
-            return 0;
+            return Dataset(name, data, size, (m, offset) => m.Value = egCommonFunc.GetTagAnyData(data.Skip(offset).Take(m.Size).ToArray(), m.Type, 0));
         }
 
         /// <summary>Packs the member tags' raw bytes in order.</summary>
         public int EgDatasetGetBinary(string name, byte[] data, uint size)
+        {
+            return Dataset(name, data, size, (m, offset) => RawBytes(m).CopyTo(data, offset));
+        }
+
+        // Walks the dataset's members with their offsets, once the bytes are known to hold them all.
+        private int Dataset(string name, byte[] data, uint size, Action<Tag, int> member)
         {
             List<Tag> members;
             if (!datasets.TryGetValue(name, out members)) return EG_RETURN_NOTFOUND;
@@ -422,7 +416,7 @@ namespace RTedge
                 int offset = 0;
                 foreach (Tag m in members)
                 {
-                    RawBytes(m).CopyTo(data, offset);
+                    member(m, offset);
                     offset += m.Size;
                 }
             }
