@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using EdgeCode;
 using Xunit;
@@ -44,6 +45,11 @@ namespace EdgeIO.Tests
             SynchronizationContext.SetSynchronizationContext(null);
             InitResult = Program.Start(driver == null ? new string[0] : new[] { driver }, Ended.Set, out Edge);
             SynchronizationContext.SetSynchronizationContext(context);
+            // Each worker takes its first trigger at once; the runtime's commands come after that.
+            if (InitResult == 0)
+            {
+                WaitFor(() => Edge.mEgFwDesc.ThreadInTbl.Concat(Edge.mEgFwDesc.ThreadOutTbl).All(t => t.hTrigSem.CurrentCount == 0), "idle workers");
+            }
         }
 
         /// <summary>What the service and the runtime logged so far.</summary>
