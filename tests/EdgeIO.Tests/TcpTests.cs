@@ -129,8 +129,8 @@ namespace EdgeIO.Tests
         }
 
         [Theory]
-        [InlineData("tag InRef UDINT\nin InRef 0 - 0\n", EW_NOADDRESS)]
-        [InlineData("tag InRef UDINT - NoSuchSet\nin InRef 0 - 0\n", EW_DATASET_NOTFOUND)]
+        [InlineData("tag InRef UDINT\nin InRef 0 - 0\n", eWrapCls.EW_NOADDRESS)]
+        [InlineData("tag InRef UDINT - NoSuchSet\nin InRef 0 - 0\n", eWrapCls.EW_DATASET_NOTFOUND)]
         public void BadInputReferenceSetsLastError(string input, uint lastError)
         {
             using (Service s = Started("HiTCP_1", Config(3, 2, input)))
@@ -141,9 +141,6 @@ namespace EdgeIO.Tests
                 Service.WaitFor(() => (bool)s.Tag("SERVICE.HiTCP_1.Error"), "Error");
             }
         }
-
-        private const uint EW_NOADDRESS = eWrapCls.EW_NOADDRESS;
-        private const uint EW_DATASET_NOTFOUND = eWrapCls.EW_DATASET_NOTFOUND;
 
         [Fact]
         public void CyclesKickByMode()
