@@ -828,7 +828,9 @@ namespace EdgeCode
 					{
 						// The semaphore starts at 1, so each worker runs one pass as soon as it
 						// waits. Kicks and self re-releases allow at most one pending trigger: a
-						// Release on a full semaphore throws, and KickInput catches it and logs.
+						// Release on a full semaphore throws; KickInput catches it and logs, and a
+						// worker's own re-release drops it, since the pending trigger runs the
+						// next pass.
 						await trdInfo.hTrigSem.WaitAsync();
 
 						// Cancellation is checked only after a wake-up, so a cancelled worker
@@ -848,7 +850,7 @@ namespace EdgeCode
 							if (STATE.IntervalCycle > 0)
 							{
 								Thread.Sleep((int)STATE.IntervalCycle);
-								trdInfo.hTrigSem.Release();
+								try { trdInfo.hTrigSem.Release(); } catch (SemaphoreFullException) { }
 							}
 						}
 					}
@@ -895,7 +897,7 @@ namespace EdgeCode
 							if (STATE.IntervalCycle > 0)
 							{
 								Thread.Sleep((int)STATE.IntervalCycle);
-								trdInfo.hTrigSem.Release();
+								try { trdInfo.hTrigSem.Release(); } catch (SemaphoreFullException) { }
 							}
 						}
 					}

@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using eWrap;
 using Xunit;
 
@@ -167,6 +168,25 @@ namespace EdgeIO.Tests
                 s.Command(104);
                 Receive(18);
                 Assert.True((uint)s.Tag("SERVICE.HiTCP_3.OutThread00_Cnt") >= 3);
+            }
+        }
+
+        [Fact]
+        public void IntervalWorkersGoOnAfterPauseAndResume()
+        {
+            using (Service s = Started("HiTCP_1", Config(1, 2, Datasets + "tag SERVICE.{S}.IntervalCycle UDINT 300\n")))
+            {
+                Receive(6);
+                // Each resume kicks the workers while they sleep their interval.
+                for (int i = 0; i < 3; i++)
+                {
+                    s.Command(103);
+                    Thread.Sleep(250);
+                    s.Command(102);
+                    Thread.Sleep(250);
+                }
+                uint count = (uint)s.Tag("SERVICE.HiTCP_1.OutThread00_Cnt");
+                Service.WaitFor(() => (uint)s.Tag("SERVICE.HiTCP_1.OutThread00_Cnt") >= count + 3, "output after resume");
             }
         }
 
