@@ -207,11 +207,16 @@ namespace EdgeIO.Tests
                 Assert.Equal(true, s.Tag("B0"));
                 Assert.Equal(false, s.Tag("B1"));
 
-                // OutputDifferent: a changed word is written.
+                // OutputDifferent: a changed word is written, an unchanged one is held back.
                 s.Set("O3", false);
                 Send("x");
                 s.Command(104);
                 Assert.Equal(new byte[] { 0x01 }, Receive(1));
+                uint count = (uint)s.Tag("SERVICE.HiTCP_1.OutThread00_Cnt");
+                s.Command(104);
+                Service.WaitFor(() => (uint)s.Tag("SERVICE.HiTCP_1.OutThread00_Cnt") > count, "unchanged output pass");
+                Thread.Sleep(200);
+                Assert.Equal(0, peer.Available);
             }
         }
 

@@ -442,7 +442,8 @@ namespace eWrap
         }
         /// <summary>
         /// Two nulls count as equal, and exactly one null counts as unequal. The runtime types must
-        /// match exactly, so a boxed int 1 and a boxed long 1 compare unequal.
+        /// match exactly, so a boxed int 1 and a boxed long 1 compare unequal. Byte arrays compare
+        /// by their contents.
         /// </summary>
         public static bool fnIsEqualObj(object src, object dst)
         {
@@ -460,6 +461,11 @@ namespace eWrap
                 if (src.GetType() != dst.GetType())
                 {
                     return false;
+                }
+
+                if (src is byte[] srcBytes)
+                {
+                    return srcBytes.AsSpan().SequenceEqual((byte[])dst);
                 }
 
                 if (src.Equals(dst))
