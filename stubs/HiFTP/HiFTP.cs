@@ -29,6 +29,7 @@ namespace Rsi
         private string password = "";
         private Uri server;
         private byte[] lastFile;
+        private string lastName;
 
         /// <summary>Takes '|' items: ASCII, PASV, SSL, KeepAlive, LocalFolder=, User=, Password=.</summary>
         public uint Init(string apiName, string config, uint timeout)
@@ -93,8 +94,9 @@ namespace Rsi
             if (status == HI_OK)
             {
                 lastFile = content.ToArray();
+                lastName = Path.GetFileName(path);
                 Directory.CreateDirectory(LocalPath(""));
-                File.WriteAllBytes(LocalPath(Path.GetFileName(path)), lastFile);
+                File.WriteAllBytes(LocalPath(lastName), lastFile);
             }
             return status;
         }
@@ -104,10 +106,21 @@ namespace Rsi
             return Write(address, ref buffer, size, timeout);
         }
 
-        /// <summary>At 0x2000 the buffer holds a path: that file of LocalFolder is uploaded to the same path.</summary>
+        /// <summary>
+        /// At 0x2000 the buffer holds a path: that file of LocalFolder is uploaded to the same path.
+        /// Below it the bytes go into the last downloaded file from that offset, and into its copy
+        /// in LocalFolder.
+        /// </summary>
         public uint Write(uint address, ref byte[] buffer, uint size, uint timeout)
         {
-            if (address != UPLOAD_PATH_AREA || buffer == null || size > buffer.Length) return HI_ERR_PARAMETER;
+            if (address > UPLOAD_PATH_AREA || buffer == null || size > buffer.Length) return HI_ERR_PARAMETER;
+            if (address < UPLOAD_PATH_AREA)
+            {
+                if (lastFile == null || address + size > lastFile.Length) return HI_ERR_PARAMETER;
+                Array.Copy(buffer, 0, lastFile, address, size);
+                File.WriteAllBytes(LocalPath(lastName), lastFile);
+                return HI_OK;
+            }
             if (server == null) return HI_ERR_NOT_OPEN;
             string path = Encoding.ASCII.GetString(buffer, 0, (int)size);
             byte[] content;

@@ -28,6 +28,8 @@ namespace Rsi
         private bool reuseAddr;
         // The last data received: a 2-byte little-endian length, then the data.
         private readonly byte[] recvArea = new byte[SEND_AREA];
+        // The last data sent, read back at the send area.
+        private byte[] sent = new byte[0];
 
         /// <summary>
         /// Takes '|' items: KeepAlive or KeepAliveEnable, KeepAliveTime=ms, KeepAliveInterval=ms,
@@ -93,6 +95,7 @@ namespace Rsi
                 return HI_ERR_SOCKET;
             }
             Array.Clear(recvArea);
+            sent = new byte[0];
             socket = s;
             return HI_OK;
         }
@@ -110,14 +113,21 @@ namespace Rsi
         }
 
         /// <summary>
-        /// Reads the receive area from address into the buffer, as much as the buffer holds. What
-        /// the peer sent since the last read replaces the area first; at address 0 the read waits
-        /// up to timeout milliseconds for it.
+        /// Reads size bytes (0: as much as the buffer holds) of the receive area from address into
+        /// the buffer. What the peer sent since the last read replaces the area first; at address 0
+        /// the read waits up to timeout milliseconds for it. At the send area it reads back what
+        /// was last sent.
         /// </summary>
         public uint HiReadOffset(uint address, ref byte[] buffer, uint size, uint timeout)
         {
-            if (address >= SEND_AREA || buffer == null) return HI_ERR_PARAMETER;
+            if (address > SEND_AREA || buffer == null || size > buffer.Length) return HI_ERR_PARAMETER;
             if (socket == null) return HI_ERR_NOT_CONNECTED;
+            int count = (size == 0) ? buffer.Length : (int)size;
+            if (address == SEND_AREA)
+            {
+                Array.Copy(sent, buffer, Math.Min(count, sent.Length));
+                return HI_OK;
+            }
             try
             {
                 if (address == 0 && !socket.Poll((int)Math.Min(timeout * 1000L, int.MaxValue), SelectMode.SelectRead))
@@ -138,7 +148,7 @@ namespace Rsi
                     BitConverter.GetBytes((ushort)length).CopyTo(recvArea, 0);
                     Array.Copy(data, 0, recvArea, 2, length);
                 }
-                Array.Copy(recvArea, address, buffer, 0, Math.Min(buffer.Length, recvArea.Length - address));
+                Array.Copy(recvArea, address, buffer, 0, Math.Min(count, recvArea.Length - address));
                 return HI_OK;
             }
             catch (SocketException)
@@ -161,6 +171,7 @@ namespace Rsi
             {
                 socket.SendTimeout = (int)Math.Min(timeout, int.MaxValue);
                 socket.Send(buffer, (int)size, SocketFlags.None);
+                sent = buffer.AsSpan(0, (int)size).ToArray();
                 return HI_OK;
             }
             catch (SocketException)

@@ -193,7 +193,7 @@ namespace EdgeIO.Tests
         [Fact]
         public void ValueModeReadsAndWritesBitPorts()
         {
-            string ports = "tag B0 BOOL\ntag B1 BOOL\ntag B2 BOOL\nin B0 0 0\nin B1 0 1\nin B2 0 2\n" +
+            string ports = "tag B0 BOOL\ntag B1 BOOL\ntag B2 BOOL\nin B0 0 0\nin B1 0 1\nin B2 0 2\ntag W UINT\nin W 2\n" +
                 "tag O0 BOOL\ntag O3 BOOL\nout O0 8192 0\nout O3 8192 3\ntag SERVICE.{S}.OutputDifferent USINT 1\n";
             using (Service s = Started("HiTCP_1", Config(3, 1, ports)))
             {
@@ -206,6 +206,8 @@ namespace EdgeIO.Tests
                 Service.WaitFor(() => (bool)s.Tag("B2"), "bit input");
                 Assert.Equal(true, s.Tag("B0"));
                 Assert.Equal(false, s.Tag("B1"));
+                // The word port at offset 2 reads the first two data bytes, "he".
+                Assert.Equal((ushort)0x6568, s.Tag("W"));
 
                 // OutputDifferent: a changed word is written, an unchanged one is held back.
                 s.Set("O3", false);

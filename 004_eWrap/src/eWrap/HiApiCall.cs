@@ -119,9 +119,9 @@ namespace eWrap
                     byte[] tmpBuffer = new byte[apiStatus + 2];
               
                     // The driver reads into a buffer two bytes longer than the dataset because the
-                    // stream starts with a 2-byte receive size, but the length argument is the
-                    // dataset size only. With a 100-byte dataset the buffer is 102 bytes.
-                    dwAPIStatus = dyRsiClass.HiReadOffset(TCP_RECV_OFFSET, ref tmpBuffer, (uint)apiStatus, dwTimeout); // offset + read
+                    // stream starts with a 2-byte receive size, and reads the whole of it. With a
+                    // 100-byte dataset the buffer and the read are 102 bytes.
+                    dwAPIStatus = dyRsiClass.HiReadOffset(TCP_RECV_OFFSET, ref tmpBuffer, (uint)tmpBuffer.Length, dwTimeout); // offset + read
                
                     // Status bits are ORed across all ports so that one failing port shows in the
                     // returned value without stopping the rest.

@@ -100,13 +100,13 @@ namespace eWrap
                 ClassType = hRsiDllLib.GetType(ClassFullName);
                 if (ClassType == null)
                 {
-                    LOG(RTedge.edge_FW.EG_LOG_ERR, "Failed to load class.[" + dyRsiClass + "]");
+                    LOG(RTedge.edge_FW.EG_LOG_ERR, "Failed to load class.[" + ClassFullName + "]");
                     return false;
                 }
                 dyRsiClass = Activator.CreateInstance(ClassType);
                 if (dyRsiClass == null)
                 {
-                    LOG(RTedge.edge_FW.EG_LOG_ERR, "Failed to load class.[" + dyRsiClass + "]");
+                    LOG(RTedge.edge_FW.EG_LOG_ERR, "Failed to load class.[" + ClassFullName + "]");
                     return false;
 
                 }
@@ -236,10 +236,7 @@ namespace eWrap
         {
             try
             {
-                if (address == 0)
-                {
-                    dwAPIStatus = dyRsiClass.Read(address, ref pData, buffersize, dwTimeout);
-                }
+                dwAPIStatus = dyRsiClass.Read(address, ref pData, buffersize, dwTimeout);
                 return fnRetValue(dwAPIStatus);
             }
             catch (Exception ex)
