@@ -70,6 +70,25 @@ namespace EdgeIO.Tests
         }
 
         [Fact]
+        public void AddressPortWritesIntoTheDownloadedFile()
+        {
+            // Mode 2 with a long IntervalCycle: the input (the download) runs once after 102, the
+            // output only on 104.
+            string config = Config("secret", "in/recipe.txt", "result.txt").Replace("Mode USINT 3", "Mode USINT 2") +
+                "tag SERVICE.{S}.IntervalCycle UDINT 30000\ntag OutWord UINT 16961\nout OutWord 7 - 1\n";
+            using (Service s = new Service("eWrapFTP.dll", "HiFTP_1", config))
+            {
+                s.Command(102);
+                Service.WaitFor(() => (uint)s.Tag("InWord") == 0x04030201u, "download");
+                s.Command(104);
+                Service.WaitFor(() => (uint)s.Tag("SERVICE.HiFTP_1.OutThread00_Cnt") == 1, "output pass");
+                // The UINT tag's two bytes land at offset 7 of the downloaded file's local copy.
+                Service.WaitFor(() => File.ReadAllText(Path.Combine(local, "recipe.txt")) == "recipe\u0001AB\u0004 end", "address write");
+                Assert.Equal(0u, s.Tag("SERVICE.HiFTP_1.OutThread00_LastError"));
+            }
+        }
+
+        [Fact]
         public void EmptyAddressGivesNoAddress()
         {
             using (Service s = new Service("eWrapFTP.dll", "HiFTP_1", Config("secret", "-", "-").Replace("in InWord 6 - 1\n", "")))

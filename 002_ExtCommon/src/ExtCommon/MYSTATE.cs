@@ -60,8 +60,8 @@ namespace ExtCommon
         Cycle = EDGECONST.DEFAULT_CYCLE;
         // The thread priorities are seeded from the EDGECONST defaults and are normally
         // overwritten from the priority properties.
-        InPriority = EDGECONST.DEFAULT_OUTPRIO;
-        OutPriority = EDGECONST.DEFAULT_INPRIO;
+        InPriority = EDGECONST.DEFAULT_INPRIO;
+        OutPriority = EDGECONST.DEFAULT_OUTPRIO;
         InThreadNum = 0;
         OutThreadNum = 0;
         Connect = false;

@@ -227,9 +227,21 @@ namespace eWrap
                     WrAddress = UPPathArea_StartAddr;
                     WrSize = (uint)TmpBuff.Length;
                 }
+                else
+                {
+                    // In address mode the tag's raw bytes are written, Size bytes at the port's
+                    // Offset, the reverse of HiReadEx's address read.
+                    object TagVal = null;
+                    dwAPIStatus = (uint)EGAPI.EgTagReadByEntry(tagRefs_OUT[IndexTagRef].Entry, ref TagVal, true);
+                    if (dwAPIStatus != 0)
+                    {
+                        return (fnRetValue(dwAPIStatus));
+                    }
+                    TmpBuff = (byte[])TagVal;
+                    WrAddress = (uint)tagRef_OUT_IOPorts[IndexIOPort].Offset;
+                    WrSize = tagRefs_OUT[IndexTagRef].Size;
+                }
 
-                // In address mode TmpBuff, WrAddress and WrSize keep their initial values when
-                // passed here.
                 dwAPIStatus = dyRsiClass.HiWrite(woID, WrAddress, ref TmpBuff, WrSize, dwTimeout);
                 return (fnRetValue(dwAPIStatus));
             }

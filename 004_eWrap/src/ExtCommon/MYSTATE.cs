@@ -52,8 +52,8 @@ namespace ExtCommon
             StartTime = 0;
             Mode = ((byte)0x00);
             Cycle = 1000;
-            InPriority = ((byte)0x95);
-            OutPriority = ((byte)0x94);
+            InPriority = ((byte)0x94);
+            OutPriority = ((byte)0x95);
             InThreadNum = ((byte)0x00);
             OutThreadNum = ((byte)0x00);
             Connect = false;
