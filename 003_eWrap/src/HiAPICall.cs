@@ -146,13 +146,12 @@ namespace eWrap
                         foreach (String itemKvp in itemsKvp)
                         {
                             // Only the first two parts are kept. "A=x=y" stores "x", and an item
-                            // with no '=' is skipped. Dictionary.Add throws on a repeated name,
-                            // which ends the whole read through the catch below.
+                            // with no '=' is skipped. A repeated name keeps its last value.
                             String[] itemPair = itemKvp.Split('=');
 
                             if (itemPair.Length > 1)
                             {
-                                listQueryValueEx.Add(itemPair[0], itemPair[1]);
+                                listQueryValueEx[itemPair[0]] = itemPair[1];
                             }
                         }
                     }
@@ -170,6 +169,7 @@ namespace eWrap
                     ResIndex = tagRef_IN_IOPorts[j].Index;
 
                     // ポートが有効に指定されているか
+                    IsIOPortValied = false;
                     if (tagRef_IN_IOPorts[j].IsValied == 1)
                     {
                         IsIOPortValied = true;
@@ -268,6 +268,7 @@ namespace eWrap
                     ResIndex = tagRef_OUT_IOPorts[j].Index;
 
                     // ポートが有効に指定されているか
+                    IsIOPortValied = false;
                     if (tagRef_OUT_IOPorts[j].IsValied == 1)
                     {
                         IsIOPortValied = true;

@@ -56,7 +56,8 @@ namespace EdgeIO.Tests
         [Fact]
         public void MessagesLandInTypedTags()
         {
-            string tags = "tag Flag BOOL\ntag Count DINT\ntag Temp REAL\ntag Part STRING\nin Flag\nin Count\nin Temp\nin Part 5 - 1\n";
+            // The valid port Part sorts between Flag and the other two: each port takes its own path.
+            string tags = "tag Flag BOOL\ntag Count DINT\ntag Temp REAL\ntag Part STRING\nin Flag\nin Count 6\nin Temp 6\nin Part 5 - 1\n";
             using (Service s = new Service("eWrapMQTT.dll", "HiMQTT_1", Config(1, 0, tags)))
             {
                 Assert.Contains("End HiInit config[User=edge|Pass=pw]", s.Log);
@@ -86,8 +87,9 @@ namespace EdgeIO.Tests
         [InlineData(1, new[] { "Setpoint=20.5", "Setpoint=20.5", "Setpoint=18.25" })]
         public void ChangedOutputsArePublished(int outputDifferent, string[] expected)
         {
-            // Valid is first in the list but sorts after Setpoint: only its own port keeps it from being sent.
-            string tags = "tag Valid UDINT 7\ntag Setpoint REAL 20.5\nout Valid 10 - 1\nout Setpoint 0 - 0\n";
+            // Valid is first in the list but sorts after Setpoint, First sorts before it: only their
+            // own ports keep them from being sent.
+            string tags = "tag Valid UDINT 7\ntag Setpoint REAL 20.5\ntag First UDINT 3\nout Valid 10 - 1\nout Setpoint 5 - 0\nout First 0 - 1\n";
             using (Service s = new Service("eWrapMQTT.dll", "HiMQTT_2", Config(3, outputDifferent, tags)))
             {
                 s.Command(102);
