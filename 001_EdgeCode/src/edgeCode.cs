@@ -83,7 +83,7 @@ namespace EdgeCode
 				foreach (IO_TRDINFO trd in mEgFwDesc.ThreadInTbl)
 				{
 					// Tokens are cancelled but not disposed. Workers blocked on their semaphore
-					// notice cancellation only when woken.
+					// notice cancellation when woken, which the release below does.
 					if (trd.threadCTS != null)
 					{
 						trd.threadCTS.Cancel();
@@ -114,10 +114,11 @@ namespace EdgeCode
 				// === セマフォ解放 ===
 				for (int i = 0; i < mEgFwDesc.ThreadInTbl.Count; i++)
 				{
-					// Semaphores are disposed after cancellation, so a worker still waiting or a
-					// later kick may hit ObjectDisposedException.
+					// Each semaphore is released once after cancellation, so a waiting worker wakes
+					// and ends, then disposed; a later kick may hit ObjectDisposedException.
 					if (mEgFwDesc.ThreadInTbl[i].hTrigSem != null)
 					{
+						try { mEgFwDesc.ThreadInTbl[i].hTrigSem.Release(); } catch (SemaphoreFullException) { }
 						mEgFwDesc.ThreadInTbl[i].hTrigSem.Dispose();
 					}
 				}
@@ -125,6 +126,7 @@ namespace EdgeCode
 				{
 					if (mEgFwDesc.ThreadOutTbl[i].hTrigSem != null)
 					{
+						try { mEgFwDesc.ThreadOutTbl[i].hTrigSem.Release(); } catch (SemaphoreFullException) { }
 						mEgFwDesc.ThreadOutTbl[i].hTrigSem.Dispose();
 					}
 				}
@@ -603,23 +605,30 @@ namespace EdgeCode
 		//outサービスメイン
 		public void fnOutServiceProc(IO_TRDINFO trdInfo)
 		{
-			switch (STATE.ProcMode)
+			try
 			{
-				case 0:
-					{
-						fnOutServiceProcObject(trdInfo);
-						break;
-					}
-				case 1:
-					{
-						fnOutServiceProcValue(trdInfo);
-						break;
-					}
-				case 2:
-					{
-						fnOutServiceProcObjects(trdInfo);
-						break;
-					}
+				switch (STATE.ProcMode)
+				{
+					case 0:
+						{
+							fnOutServiceProcObject(trdInfo);
+							break;
+						}
+					case 1:
+						{
+							fnOutServiceProcValue(trdInfo);
+							break;
+						}
+					case 2:
+						{
+							fnOutServiceProcObjects(trdInfo);
+							break;
+						}
+				}
+			}
+			catch (Exception ex)
+			{
+				LOG(edge_FW.EG_LOG_ERR, System.Reflection.MethodBase.GetCurrentMethod().Name + " : " + ex.Message);
 			}
 		}
 
@@ -828,13 +837,12 @@ namespace EdgeCode
 					{
 						// The semaphore starts at 1, so each worker runs one pass as soon as it
 						// waits. Kicks and self re-releases allow at most one pending trigger: a
-						// Release on a full semaphore throws; KickInput catches it and logs, and a
-						// worker's own re-release drops it, since the pending trigger runs the
-						// next pass.
+						// Release on a full semaphore throws, and KickInput and the worker's own
+						// re-release drop it, since the pending trigger runs the next pass.
 						await trdInfo.hTrigSem.WaitAsync();
 
-						// Cancellation is checked only after a wake-up, so a cancelled worker
-						// waits until its semaphore is released.
+						// Cancellation is checked only after a wake-up; Release wakes a waiting
+						// worker for it.
 						if (cancelToken.IsCancellationRequested)
 						{
 							break;
@@ -913,11 +921,11 @@ namespace EdgeCode
 		{
 			try
 			{
-				// The first thread that throws (for example, a full semaphore) stops the loop, and
-				// the threads after it are not kicked.
+				// A thread whose trigger is still pending (a full semaphore) keeps it, and the
+				// threads after it are kicked all the same.
 				for (int i = 0; i < mEgFwDesc.ThreadInTbl.Count; i++)
 				{
-					mEgFwDesc.ThreadInTbl[i].hTrigSem.Release();
+					try { mEgFwDesc.ThreadInTbl[i].hTrigSem.Release(); } catch (SemaphoreFullException) { }
 				}
 			}
 			catch (Exception ex)
@@ -932,7 +940,7 @@ namespace EdgeCode
 			{
 				for (int i = 0; i < mEgFwDesc.ThreadOutTbl.Count; i++)
 				{
-					mEgFwDesc.ThreadOutTbl[i].hTrigSem.Release();
+					try { mEgFwDesc.ThreadOutTbl[i].hTrigSem.Release(); } catch (SemaphoreFullException) { }
 				}
 			}
 			catch (Exception ex)
@@ -1333,6 +1341,10 @@ namespace EdgeCode
 					m_cbConnectChk = mEgFwDesc.cb_ConnectChk;
 					m_cbReConnect = mEgFwDesc.cb_ReConnect;
 				}
+				else
+				{
+					return -1;
+				}
 
 				// process用Taskを生成
 				for (UInt16 i = 0; i < STATE.InThreadNum; i++)
@@ -1359,13 +1371,18 @@ namespace EdgeCode
 				fnTagWriteStatus(1);
 
 				// 初期化中にオンラインを検出した場合の処理
-				if (STATE.CheckInitRun())
+				// Under WMLOCK, so a start command cannot record status 2 between the check and
+				// status 3.
+				lock (WMLOCK)
 				{
-					STATE.SetInitStatus(3);
-					StartService();
-				}
+					if (STATE.CheckInitRun())
+					{
+						STATE.SetInitStatus(3);
+						StartService();
+					}
 
-				STATE.SetInitStatus(3);
+					STATE.SetInitStatus(3);
+				}
 				// Returns the status from CreateServiceTags. Earlier warnings do not affect it.
 				return status;
 

@@ -172,6 +172,19 @@ namespace EdgeIO.Tests
         }
 
         [Fact]
+        public void KickReachesTheWorkersAfterOneWithAPendingTrigger()
+        {
+            using (Service s = Started("HiTCP_1", Config(3, 2, Datasets).Replace("ThreadNum USINT 1", "ThreadNum USINT 2")))
+            {
+                // Thread 00 of each side still has its trigger pending: a kick finds its semaphore full.
+                s.Edge.mEgFwDesc.ThreadInTbl[0].hTrigSem = new SemaphoreSlim(1, 1);
+                s.Edge.mEgFwDesc.ThreadOutTbl[0].hTrigSem = new SemaphoreSlim(1, 1);
+                s.Command(104);
+                Service.WaitFor(() => (uint)s.Tag("SERVICE.HiTCP_1.InThread01_Cnt") == 1 && (uint)s.Tag("SERVICE.HiTCP_1.OutThread01_Cnt") == 1, "thread 01 kicked");
+            }
+        }
+
+        [Fact]
         public void IntervalWorkersGoOnAfterPauseAndResume()
         {
             using (Service s = Started("HiTCP_1", Config(1, 2, Datasets + "tag SERVICE.{S}.IntervalCycle UDINT 300\n")))
