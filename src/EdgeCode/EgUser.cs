@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Windows;
+using ExtCommon;
 using RTedge;
 
 namespace EdgeCode
@@ -85,17 +86,17 @@ namespace EdgeCode
                     // 16 is the failure code every callback returns, including when an exception
                     // is caught, so callers cannot tell a missing library from a thrown error by
                     // the result alone.
-                    return 16;
+                    return EDGECONST.CB_STS_FATALERR;
                 }
 
                 ret = (int)EGFWDESC.dyClass.HiInit(ApiName, ref Status, dwTimeout);
                 // Only 16 is treated as failure; any other value from the library is passed back
                 // as success and the connection callbacks are still registered.
-                if (ret == 16)
+                if (ret == EDGECONST.CB_STS_FATALERR)
                 {
                     EGAPI.EGFW.PrintLog(edge_FW.EG_LOG_ERR, "Failed to load library.[" + EGFWDESC.stDLLPath + "]");
                     STATE.Error = true;
-                    return 16;
+                    return EDGECONST.CB_STS_FATALERR;
                 }
 
                 // The connection check and reconnect handlers are registered only after the
@@ -110,7 +111,7 @@ namespace EdgeCode
             catch (Exception ex)
             {
                 EGAPI.EGFW.PrintLog(edge_FW.EG_LOG_ERR, MethodBase.GetCurrentMethod().Name + " : " + ex.Message);
-                return 16;
+                return EDGECONST.CB_STS_FATALERR;
             }
         }
         #endregion
@@ -133,18 +134,18 @@ namespace EdgeCode
 
                 if (EGFWDESC.dyClass == null)
                 {
-                    return 16;
+                    return EDGECONST.CB_STS_FATALERR;
                 }
 
                 // The local Status, not the caller's dwStatus, receives the library status, so the
                 // caller's ref value is left unchanged by open.
                 ret = (int)EGFWDESC.dyClass.HiOpen(ref Status, dwTimeout);
 
-                if (ret == 16)
+                if (ret == EDGECONST.CB_STS_FATALERR)
                 {
                     EGAPI.EGFW.PrintLog(edge_FW.EG_LOG_ERR, "Open Failure. Status[{0}]", Status.ToString("x8"));
                     STATE.Error = true;
-                    return 16;
+                    return EDGECONST.CB_STS_FATALERR;
                 }
 
                 // This logs the return value, not the status the library reported.
@@ -159,7 +160,7 @@ namespace EdgeCode
             catch (Exception ex)
             {
                 EGAPI.EGFW.PrintLog(edge_FW.EG_LOG_ERR, MethodBase.GetCurrentMethod().Name + " : " + ex.Message);
-                return 16;
+                return EDGECONST.CB_STS_FATALERR;
             }
         }
         #endregion
@@ -185,7 +186,7 @@ namespace EdgeCode
 
                 if (EGFWDESC.dyClass == null)
                 {
-                    return 16;
+                    return EDGECONST.CB_STS_FATALERR;
                 }
 
                 ret = (int)EGFWDESC.dyClass.HiClose(ref Status);
@@ -196,7 +197,7 @@ namespace EdgeCode
             catch (Exception ex)
             {
                 EGAPI.EGFW.PrintLog(edge_FW.EG_LOG_ERR, MethodBase.GetCurrentMethod().Name + " : " + ex.Message);
-                return 16;
+                return EDGECONST.CB_STS_FATALERR;
             }
         }
         #endregion
@@ -220,7 +221,7 @@ namespace EdgeCode
                     // The caller's buffer is replaced with null when no library is loaded, so
                     // callers must check for null before using pData after a 16 result.
                     pData = null;
-                    return 16;
+                    return EDGECONST.CB_STS_FATALERR;
                 }
 
                 // The port offset, not the tag reference, selects the address; tagref is not
@@ -231,7 +232,7 @@ namespace EdgeCode
             catch (Exception ex)
             {
                 EGAPI.EGFW.PrintLog(edge_FW.EG_LOG_ERR, MethodBase.GetCurrentMethod().Name + " : " + ex.Message);
-                return 16;
+                return EDGECONST.CB_STS_FATALERR;
             }
         }
         #endregion
@@ -248,7 +249,7 @@ namespace EdgeCode
             {
                 if (EGFWDESC.dyClass == null)
                 {
-                    return 16;
+                    return EDGECONST.CB_STS_FATALERR;
                 }
 
                 return (int)EGFWDESC.dyClass.HiReadEx(usID, tagRefs_IN, IndexTagRef, tagRef_IN_IOPorts, IndexIOPort, dwTimeout, ref dwStatus);
@@ -257,7 +258,7 @@ namespace EdgeCode
             catch (Exception ex)
             {
                 EGAPI.EGFW.PrintLog(edge_FW.EG_LOG_ERR, MethodBase.GetCurrentMethod().Name + " : " + ex.Message);
-                return 16;
+                return EDGECONST.CB_STS_FATALERR;
             }
         }
         #endregion
@@ -274,7 +275,7 @@ namespace EdgeCode
             {
                 if (EGFWDESC.dyClass == null)
                 {
-                    return 16;
+                    return EDGECONST.CB_STS_FATALERR;
                 }
 
                 return (int)EGFWDESC.dyClass.HiReadExAll(usID, tagRefs_IN, tagRef_IN_IOPorts, dwTimeout, ref dwStatus);
@@ -283,7 +284,7 @@ namespace EdgeCode
             catch (Exception ex)
             {
                 EGAPI.EGFW.PrintLog(edge_FW.EG_LOG_ERR, MethodBase.GetCurrentMethod().Name + " : " + ex.Message);
-                return 16;
+                return EDGECONST.CB_STS_FATALERR;
             }
         }
         #endregion
@@ -305,7 +306,7 @@ namespace EdgeCode
                     // This clears only the local parameter copy; the caller's array is untouched
                     // because pData is not passed by ref here.
                     pData = null;
-                    return 16;
+                    return EDGECONST.CB_STS_FATALERR;
                 }
 
                 // pData is passed by ref to the library, so any array it assigns replaces only the
@@ -315,7 +316,7 @@ namespace EdgeCode
             catch (Exception ex)
             {
                 EGAPI.EGFW.PrintLog(edge_FW.EG_LOG_ERR, MethodBase.GetCurrentMethod().Name + " : " + ex.Message);
-                return 16;
+                return EDGECONST.CB_STS_FATALERR;
             }
         }
         #endregion
@@ -332,7 +333,7 @@ namespace EdgeCode
             {
                 if (EGFWDESC.dyClass == null)
                 {
-                    return 16;
+                    return EDGECONST.CB_STS_FATALERR;
                 }
 
                 return (int)EGFWDESC.dyClass.HiWriteEx(usID, tagRefs_OUT, IndexTagRef, tagRef_OUT_IOPorts, IndexIOPort, dwTimeout, ref dwStatus);
@@ -340,7 +341,7 @@ namespace EdgeCode
             catch (Exception ex)
             {
                 EGAPI.EGFW.PrintLog(edge_FW.EG_LOG_ERR, MethodBase.GetCurrentMethod().Name + " : " + ex.Message);
-                return 16;
+                return EDGECONST.CB_STS_FATALERR;
             }
         }
         #endregion
@@ -357,7 +358,7 @@ namespace EdgeCode
             {
                 if (EGFWDESC.dyClass == null)
                 {
-                    return 16;
+                    return EDGECONST.CB_STS_FATALERR;
                 }
 
                 return (int)EGFWDESC.dyClass.HiWriteExAll(usID, tagRefs_OUT, tagRef_OUT_IOPorts, dwTimeout, ref dwStatus);
@@ -365,7 +366,7 @@ namespace EdgeCode
             catch (Exception ex)
             {
                 EGAPI.EGFW.PrintLog(edge_FW.EG_LOG_ERR, MethodBase.GetCurrentMethod().Name + " : " + ex.Message);
-                return 16;
+                return EDGECONST.CB_STS_FATALERR;
             }
         }
         #endregion
@@ -382,7 +383,7 @@ namespace EdgeCode
         {
             try
             {
-                int ret = 1;
+                int ret = EDGECONST.CB_STS_ERROR;
                 // The error counter is bumped here as well as by the caller, so a failed check
                 // that reaches this method counts twice; with dwReConnectCount at 3, a reconnect
                 // attempt comes after the second consecutive failed check, not the fourth.
@@ -418,7 +419,7 @@ namespace EdgeCode
             catch (Exception ex)
             {
                 EGAPI.EGFW.PrintLog(edge_FW.EG_LOG_ERR, MethodBase.GetCurrentMethod().Name + " : " + ex.Message);
-                return 16;
+                return EDGECONST.CB_STS_FATALERR;
             }
         }
         #endregion
@@ -505,7 +506,7 @@ namespace EdgeCode
             catch (Exception ex)
             {
                 EGAPI.EGFW.PrintLog(edge_FW.EG_LOG_ERR, MethodBase.GetCurrentMethod().Name + " : " + ex.Message);
-                return 16;
+                return EDGECONST.CB_STS_FATALERR;
             }
         }
         #endregion

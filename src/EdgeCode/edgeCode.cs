@@ -10,6 +10,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using eWrap;
+using ExtCommon;
 using RTedge;
 
 namespace EdgeCode
@@ -266,7 +267,7 @@ namespace EdgeCode
 							}
 							else
 							{
-								STATE.SetInitStatus(2);
+								STATE.SetInitStatus(EDGECONST.INIT_STS_INITRUN);
 							}
 							break;
 
@@ -294,14 +295,14 @@ namespace EdgeCode
 							// 2 drives output only, while modes 1 and 3 drive both.
 							switch (STATE.Mode)
 							{
-								case 1:
+								case EDGECONST.MODE_AUTO:
 									KickInput();
 									KickOutput();
 									break;
-								case 2:
+								case EDGECONST.MODE_SEMIAUTO:
 									KickOutput();
 									break;
-								case 3:
+								case EDGECONST.MODE_MANUAL:
 									KickInput();
 									KickOutput();
 									break;
@@ -398,14 +399,14 @@ namespace EdgeCode
 										// command 104.
 										switch (STATE.Mode)
 										{
-											case 1:
+											case EDGECONST.MODE_AUTO:
 												KickInput();
 												KickOutput();
 												break;
-											case 2:
+											case EDGECONST.MODE_SEMIAUTO:
 												KickInput();
 												break;
-											case 3:
+											case EDGECONST.MODE_MANUAL:
 												break;
 										}
 									}
@@ -443,17 +444,17 @@ namespace EdgeCode
 
 				switch (STATE.ProcMode)
 				{
-					case 0:
+					case EDGECONST.PROC_MODE_OBJECT:
 						{
 							fnInServiceProcObject(trdInfo);
 							break;
 						}
-					case 1:
+					case EDGECONST.PROC_MODE_VALUE:
 						{
 							fnInServiceProcValue(trdInfo);
 							break;
 						}
-					case 2:
+					case EDGECONST.PROC_MODE_OBJECTS:
 						{
 							fnInServiceProcObjects(trdInfo);
 							break;
@@ -496,7 +497,7 @@ namespace EdgeCode
 					status |= tmp;
 				}
 
-				fnUpdateIdc(trdInfo, status, 0);
+				fnUpdateIdc(trdInfo, status, EDGECONST.PROC_IO_MODE_IN);
 
 				sw.Stop(trdInfo);
 			}
@@ -522,7 +523,7 @@ namespace EdgeCode
 				status = m_cbReadExAll((ushort)trdInfo.usID, EGAPI.EGFW.tagRef_IN_List, EGAPI.EGFW.tagRef_IN_IOPortList, STATE.Timeout, ref dwErrorStatus);
 				fnTagWriteInThreadLastErr(trdInfo.usID, dwErrorStatus);
 
-				fnUpdateIdc(trdInfo, status, 0);
+				fnUpdateIdc(trdInfo, status, EDGECONST.PROC_IO_MODE_IN);
 				sw.Stop(trdInfo);
 			}
 			catch (Exception ex)
@@ -598,7 +599,7 @@ namespace EdgeCode
 				}
 			}
 
-			fnUpdateIdc(trdInfo, status, 0);
+			fnUpdateIdc(trdInfo, status, EDGECONST.PROC_IO_MODE_IN);
 			sw.Stop(trdInfo);
 		}
 
@@ -609,17 +610,17 @@ namespace EdgeCode
 			{
 				switch (STATE.ProcMode)
 				{
-					case 0:
+					case EDGECONST.PROC_MODE_OBJECT:
 						{
 							fnOutServiceProcObject(trdInfo);
 							break;
 						}
-					case 1:
+					case EDGECONST.PROC_MODE_VALUE:
 						{
 							fnOutServiceProcValue(trdInfo);
 							break;
 						}
-					case 2:
+					case EDGECONST.PROC_MODE_OBJECTS:
 						{
 							fnOutServiceProcObjects(trdInfo);
 							break;
@@ -646,7 +647,7 @@ namespace EdgeCode
 				EGAPI.EgTagWriteByEntry(trdInfo.pEntryThreadCnt, ++trdInfo.uiOpeCnt);
 				status |= m_cbWriteExAll((ushort)trdInfo.usID, EGAPI.EGFW.tagRef_OUT_List, EGAPI.EGFW.tagRef_OUT_IOPortList, STATE.Timeout, ref dwErrorStatus);
 				fnTagWriteOutThreadLastErr(trdInfo.usID, dwErrorStatus);
-				fnUpdateIdc(trdInfo, status, 1);
+				fnUpdateIdc(trdInfo, status, EDGECONST.PROC_IO_MODE_OUT);
 
 				sw.Stop(trdInfo);
 			}
@@ -677,7 +678,7 @@ namespace EdgeCode
 					fnTagWriteOutThreadLastErr(trdInfo.usID, dwErrorStatus);
 				}
 
-				fnUpdateIdc(trdInfo, status, 1);
+				fnUpdateIdc(trdInfo, status, EDGECONST.PROC_IO_MODE_OUT);
 				sw.Stop(trdInfo);
 			}
 			catch (Exception ex)
@@ -730,7 +731,7 @@ namespace EdgeCode
 							}
 							if (fnSetBitData(ref woVal, bit_size, bit_value, EGAPI.EGFW.tagRef_OUT_IOPortList[i].BitPos) == false)
 							{
-								bit_status = 16;
+								bit_status = EDGECONST.CB_STS_FATALERR;
 								break;
 							}
 							if (fnIsContinuousData(i, (int)EGAPI.EGFW.tagRef_OUT_IOPortList.Count, EGAPI.EGFW.tagRef_OUT_IOPortList) == false)
@@ -769,7 +770,7 @@ namespace EdgeCode
 				}
 			}
 
-			fnUpdateIdc(trdInfo, status, 1);
+			fnUpdateIdc(trdInfo, status, EDGECONST.PROC_IO_MODE_OUT);
 			sw.Stop(trdInfo);
 		}
 
@@ -781,7 +782,7 @@ namespace EdgeCode
 
 				// Bit 16 in the combined result marks a connection error. The error tag stays set
 				// unless the reconnect callback returns 0.
-				if ((cbRet & 16) == 16)
+				if ((cbRet & EDGECONST.CB_STS_FATALERR) == EDGECONST.CB_STS_FATALERR)
 				{
 					fnTagWriteError(true);
 					if (m_cbReConnect != null)
@@ -794,7 +795,7 @@ namespace EdgeCode
 				}
 				else if (cbRet == 0)
 				{
-					if (PROC_MODE == 0)
+					if (PROC_MODE == EDGECONST.PROC_IO_MODE_IN)
 					{
 						fnTagWriteInThreadLastErr(trdInfo.usID, 0);
 					}
@@ -963,26 +964,26 @@ namespace EdgeCode
 				for (int i = 0; i < STATE.InThreadNum; i++)
 				{
 					sNo = i.ToString("D2");
-					// The ushort arguments are tag type codes passed to EgTagCreateEx.
-					status |= EGAPI.EgTagCreateEx(String.Format(EGCONST.TAG_MYSERV_IN_CNT, sNo), (ushort)7, "", "");
-					status |= EGAPI.EgTagCreateEx(String.Format(EGCONST.TAG_MYSERV_IN_TIME, sNo), (ushort)10, "", "");
-					status |= EGAPI.EgTagCreateEx(String.Format(EGCONST.TAG_MYSERV_IN_TIMEMIN, sNo), (ushort)10, "", "");
-					status |= EGAPI.EgTagCreateEx(String.Format(EGCONST.TAG_MYSERV_IN_TIMEMAX, sNo), (ushort)10, "", "");
-					status |= EGAPI.EgTagCreateEx(String.Format(EGCONST.TAG_MYSERV_IN_LASTERR, sNo), (ushort)7, "", "");
+					// The EG_ITEM_ arguments are the tag type codes passed to EgTagCreateEx.
+					status |= EGAPI.EgTagCreateEx(String.Format(EGCONST.TAG_MYSERV_IN_CNT, sNo), edge_FW.EG_ITEM_UDINT, "", "");
+					status |= EGAPI.EgTagCreateEx(String.Format(EGCONST.TAG_MYSERV_IN_TIME, sNo), edge_FW.EG_ITEM_REAL, "", "");
+					status |= EGAPI.EgTagCreateEx(String.Format(EGCONST.TAG_MYSERV_IN_TIMEMIN, sNo), edge_FW.EG_ITEM_REAL, "", "");
+					status |= EGAPI.EgTagCreateEx(String.Format(EGCONST.TAG_MYSERV_IN_TIMEMAX, sNo), edge_FW.EG_ITEM_REAL, "", "");
+					status |= EGAPI.EgTagCreateEx(String.Format(EGCONST.TAG_MYSERV_IN_LASTERR, sNo), edge_FW.EG_ITEM_UDINT, "", "");
 				}
 
 				for (int i = 0; i < STATE.OutThreadNum; i++)
 				{
 					sNo = i.ToString("D2");
-					status |= EGAPI.EgTagCreateEx(String.Format(EGCONST.TAG_MYSERV_OUT_CNT, sNo), (ushort)7, "", "");
-					status |= EGAPI.EgTagCreateEx(String.Format(EGCONST.TAG_MYSERV_OUT_TIME, sNo), (ushort)10, "", "");
-					status |= EGAPI.EgTagCreateEx(String.Format(EGCONST.TAG_MYSERV_OUT_TIMEMIN, sNo), (ushort)10, "", "");
-					status |= EGAPI.EgTagCreateEx(String.Format(EGCONST.TAG_MYSERV_OUT_TIMEMAX, sNo), (ushort)10, "", "");
-					status |= EGAPI.EgTagCreateEx(String.Format(EGCONST.TAG_MYSERV_OUT_LASTERR, sNo), (ushort)7, "", "");
+					status |= EGAPI.EgTagCreateEx(String.Format(EGCONST.TAG_MYSERV_OUT_CNT, sNo), edge_FW.EG_ITEM_UDINT, "", "");
+					status |= EGAPI.EgTagCreateEx(String.Format(EGCONST.TAG_MYSERV_OUT_TIME, sNo), edge_FW.EG_ITEM_REAL, "", "");
+					status |= EGAPI.EgTagCreateEx(String.Format(EGCONST.TAG_MYSERV_OUT_TIMEMIN, sNo), edge_FW.EG_ITEM_REAL, "", "");
+					status |= EGAPI.EgTagCreateEx(String.Format(EGCONST.TAG_MYSERV_OUT_TIMEMAX, sNo), edge_FW.EG_ITEM_REAL, "", "");
+					status |= EGAPI.EgTagCreateEx(String.Format(EGCONST.TAG_MYSERV_OUT_LASTERR, sNo), edge_FW.EG_ITEM_UDINT, "", "");
 				}
 
-				status |= EGAPI.EgTagCreateEx(EGCONST.TAG_MYSERV_DRV_CONNECT, (ushort)1, "", "");
-				status |= EGAPI.EgTagCreateEx(EGCONST.TAG_MYSERV_DRV_CONNECT_LASTERR, (ushort)7, "", "");
+				status |= EGAPI.EgTagCreateEx(EGCONST.TAG_MYSERV_DRV_CONNECT, edge_FW.EG_ITEM_BOOL, "", "");
+				status |= EGAPI.EgTagCreateEx(EGCONST.TAG_MYSERV_DRV_CONNECT_LASTERR, edge_FW.EG_ITEM_UDINT, "", "");
 
 				return status;
 			}
@@ -1094,7 +1095,7 @@ namespace EdgeCode
 				}
 				else
 				{
-					STATE.Mode = 2;
+					STATE.Mode = EDGECONST.DEFAULT_MODE;
 				}
 				LOG(edge_FW.EG_LOG_DBG, EGCONST.PROP_MYSERV_MODE + " " + STATE.Mode.ToString());
 
@@ -1104,7 +1105,7 @@ namespace EdgeCode
 				}
 				else
 				{
-					STATE.Cycle = 1000;
+					STATE.Cycle = EDGECONST.DEFAULT_CYCLE;
 				}
 				LOG(edge_FW.EG_LOG_DBG, EGCONST.PROP_MYSERV_CYCLE + " " + STATE.Cycle.ToString());
 
@@ -1114,7 +1115,7 @@ namespace EdgeCode
 				}
 				else
 				{
-					STATE.InPriority = 148;
+					STATE.InPriority = EDGECONST.DEFAULT_INPRIO;
 				}
 				LOG(edge_FW.EG_LOG_DBG, EGCONST.PROP_MYSERV_INPRIO + " " + STATE.InPriority.ToString());
 
@@ -1124,7 +1125,7 @@ namespace EdgeCode
 				}
 				else
 				{
-					STATE.OutPriority = 149;
+					STATE.OutPriority = EDGECONST.DEFAULT_OUTPRIO;
 				}
 				LOG(edge_FW.EG_LOG_DBG, EGCONST.PROP_MYSERV_OUTPRIO + " " + STATE.OutPriority.ToString());
 
@@ -1134,7 +1135,7 @@ namespace EdgeCode
 				}
 				else
 				{
-					STATE.InThreadNum = 32;
+					STATE.InThreadNum = EDGECONST.DEFAULT_IO_THREAD;
 				}
 				LOG(edge_FW.EG_LOG_DBG, EGCONST.PROP_MYSERV_IN_TRDNUM + " " + STATE.InThreadNum.ToString());
 
@@ -1144,7 +1145,7 @@ namespace EdgeCode
 				}
 				else
 				{
-					STATE.OutThreadNum = 32;
+					STATE.OutThreadNum = EDGECONST.DEFAULT_IO_THREAD;
 				}
 				LOG(edge_FW.EG_LOG_DBG, EGCONST.PROP_MYSERV_OUT_TRDNUM + " " + STATE.OutThreadNum.ToString());
 
@@ -1154,7 +1155,7 @@ namespace EdgeCode
 				}
 				else
 				{
-					STATE.ExecuteReConnect = false;
+					STATE.ExecuteReConnect = EDGECONST.DEFAULT_EXECUTE_RECONNECT;
 				}
 				LOG(edge_FW.EG_LOG_DBG, EGCONST.PROP_MYSERV_EXECUTE_RECONNECT + " " + STATE.ExecuteReConnect.ToString());
 
@@ -1164,7 +1165,7 @@ namespace EdgeCode
 				}
 				else
 				{
-					STATE.ConnectChkCycle = 1000;
+					STATE.ConnectChkCycle = EDGECONST.DEFAULT_CONNECTCHKCYCLE;
 				}
 				LOG(edge_FW.EG_LOG_DBG, EGCONST.PROP_MYSERV_CONNECTCHKCYCLE + " " + STATE.ConnectChkCycle.ToString());
 
@@ -1224,7 +1225,7 @@ namespace EdgeCode
 				}
 				else
 				{
-					STATE.ProcMode = 0;
+					STATE.ProcMode = EDGECONST.PROC_MODE_OBJECT;
 				}
 				LOG(edge_FW.EG_LOG_DBG, EGCONST.PROP_MYSERV_PROCESSMODE + " " + STATE.ProcMode.ToString());
 
@@ -1300,7 +1301,7 @@ namespace EdgeCode
 
 				// Init status 1 marks initialization as in progress for start requests that arrive
 				// during it. Status 3 at the end lets later start commands run directly.
-				STATE.SetInitStatus(1);
+				STATE.SetInitStatus(EDGECONST.INIT_STS_INIT);
 
 				//EG-APIを初期化
 				RTedge.edge_API.EDGECONFIG EG_Config = new RTedge.edge_API.EDGECONFIG();
@@ -1368,7 +1369,7 @@ namespace EdgeCode
 				CancellationToken mConnectChkToken = mConnectChkTS.Token;
 				ThreadConnectChk(mConnectChkToken);
 
-				fnTagWriteStatus(1);
+				fnTagWriteStatus(EDGECONST.SERVICE_UP);
 
 				// 初期化中にオンラインを検出した場合の処理
 				// Under WMLOCK, so a start command cannot record status 2 between the check and
@@ -1377,11 +1378,11 @@ namespace EdgeCode
 				{
 					if (STATE.CheckInitRun())
 					{
-						STATE.SetInitStatus(3);
+						STATE.SetInitStatus(EDGECONST.INIT_STS_INITEND);
 						StartService();
 					}
 
-					STATE.SetInitStatus(3);
+					STATE.SetInitStatus(EDGECONST.INIT_STS_INITEND);
 				}
 				// Returns the status from CreateServiceTags. Earlier warnings do not affect it.
 				return status;
@@ -1411,7 +1412,7 @@ namespace EdgeCode
 				fnTagWriteDrvConnect(STATE.Connect, dwStatus);
 				fnTagWriteError(STATE.Error);
 
-				fnTagWriteStatus(0);
+				fnTagWriteStatus(EDGECONST.SERVICE_DOWN);
 
 				LOG(edge_FW.EG_LOG_OPE, "[LOG] End " + EGCONST.SERVICENAME + " Service");
 
@@ -1665,7 +1666,7 @@ namespace EdgeCode
 			// Only IDs 0 to 32 reach the table. woID is unsigned, so the "< 0" test is always
 			// false. The table holds only as many entries as STATE.InThreadNum, which defaults to
 			// 32 (IDs 0 to 31).
-			if ((woID < 0) || (woID > 32)) { return; }
+			if ((woID < 0) || (woID > EDGECONST.MAX_IO_THREAD)) { return; }
 			EGAPI.EgTagWriteByEntry(mEgFwDesc.ThreadInTbl[woID].pEntryThreadLastErr, errStatus);
 		}
 
@@ -1673,7 +1674,7 @@ namespace EdgeCode
 		{
 			// Same range rule as the input side, checked against ThreadOutTbl, whose size comes
 			// from STATE.OutThreadNum.
-			if ((woID < 0) || (woID > 32)) { return; }
+			if ((woID < 0) || (woID > EDGECONST.MAX_IO_THREAD)) { return; }
 			EGAPI.EgTagWriteByEntry(mEgFwDesc.ThreadOutTbl[woID].pEntryThreadLastErr, errStatus);
 		}
 	}

@@ -50,7 +50,7 @@ namespace ExtCommon
       {
         // Starts at INIT_STS_IDLE, so neither CheckInitRun nor CheckInitEnd is true until
         // SetInitStatus is called.
-        InitState = 0;			//INIT不完全状態
+        InitState = EDGECONST.INIT_STS_IDLE;			//INIT不完全状態
         State = 0;
         Run = false;
         Error = false;

@@ -96,11 +96,11 @@ namespace eWrap
         {
             try
             {
-                // A null library object means the connection was never set up; 16 matches
+                // A null library object means the connection was never set up; the result is
                 // CB_STS_FATALERR, and dwAPIStatus is left unchanged.
                 if (dyRsiClass == null) //connect error status ?
                 {
-                    return 16;// Fatal Ret
+                    return CB_STS_FATALERR;// Fatal Ret
                 }
 
                 bool bWhole = true;
@@ -123,7 +123,7 @@ namespace eWrap
                     if ((tagRefs_IN[IndexTagRef].Address == null) || (tagRefs_IN[IndexTagRef].Address.Length == 0))
                     {
                         dwAPIStatus = EW_NOADDRESS;
-                        return (16);
+                        return (CB_STS_FATALERR);
                     }
 
                     // The path is sent as the request buffer at address 0, with its byte count as
@@ -174,7 +174,7 @@ namespace eWrap
                 LOG(edge_FW.EG_LOG_ERR, System.Reflection.MethodBase.GetCurrentMethod().Name + " : " + ex.Message);
                 // Any exception, including an index out of range on the tag or port lists, is
                 // logged and reported as fatal.
-                return 16;
+                return CB_STS_FATALERR;
             }
         }
         /// <summary>
@@ -193,7 +193,7 @@ namespace eWrap
             {
                 if (dyRsiClass == null) //connect error status ?
                 {
-                    return 16;// Fatal Ret
+                    return CB_STS_FATALERR;// Fatal Ret
                 }
 
                 bool bWhole = true;
@@ -218,7 +218,7 @@ namespace eWrap
                     if ((tagRefs_OUT[IndexTagRef].Address == null) || (tagRefs_OUT[IndexTagRef].Address.Length == 0))
                     {
                         dwAPIStatus = EW_NOADDRESS;
-                        return (16);
+                        return (CB_STS_FATALERR);
                     }
 
                     TmpBuff = Encoding.ASCII.GetBytes(tagRefs_OUT[IndexTagRef].Address);
@@ -248,7 +248,7 @@ namespace eWrap
             catch (Exception ex)
             {
                 LOG(edge_FW.EG_LOG_ERR, System.Reflection.MethodBase.GetCurrentMethod().Name + " : " + ex.Message);
-                return 16;
+                return CB_STS_FATALERR;
             }
         }
         #endregion
