@@ -499,9 +499,7 @@ namespace EdgeCode
             {
                 // Every message is accepted and answered with 0; sender, number and parameters are
                 // ignored.
-                int ret = 0;
-
-                return ret;
+                return 0;
             }
             catch (Exception ex)
             {

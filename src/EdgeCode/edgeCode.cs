@@ -186,16 +186,9 @@ namespace EdgeCode
 				if (null != typeLoadClass)
 				{
 					mEgFwDesc.ClassType = typeLoadClass;
-					
-					var HiApiCallConfig = new eWrap.HiApiCallConfig();
-					
-					HiApiCallConfig.C_EGAPI = this.EGAPI;
-					HiApiCallConfig.C_STATE = this.STATE;
 
-
-					// The instance is created with its default constructor. The HiApiCallConfig
-					// built above is not passed to it. Later calls go through dyClass by dynamic
-					// dispatch.
+					// The instance is created with its default constructor. Later calls go through
+					// dyClass by dynamic dispatch.
 					mEgFwDesc.dyClass = Activator.CreateInstance(mEgFwDesc.ClassType);
 					if (null == mEgFwDesc.dyClass)
 					{
@@ -477,7 +470,6 @@ namespace EdgeCode
 				int status = 0;
 				int PortIndex = 0;
 				uint dwErrorStatus = 0;
-				int tmp = 0;
 
 				EgStopwatch sw = new EgStopwatch(EGAPI, STATE);
 				sw.Start();
@@ -489,12 +481,11 @@ namespace EdgeCode
 				status = 0;
 				for (int i = 0; i < EGAPI.EGFW.tagRef_IN_IOPortList.Count; i++)
 				{
-					PortIndex = (int)EGAPI.EGFW.tagRef_IN_IOPortList[i].Index;
-					tmp = m_cbReadEx((ushort)trdInfo.usID, EGAPI.EGFW.tagRef_IN_List, PortIndex, EGAPI.EGFW.tagRef_IN_IOPortList, i, STATE.Timeout, ref dwErrorStatus);
-					fnTagWriteInThreadLastErr(trdInfo.usID, dwErrorStatus);
+					PortIndex = EGAPI.EGFW.tagRef_IN_IOPortList[i].Index;
 					// Callback results are OR-ed together. Bit 16 in any port's result makes
 					// fnUpdateIdc run a reconnect, and any non-zero result skips clearing LastErr.
-					status |= tmp;
+					status |= m_cbReadEx(trdInfo.usID, EGAPI.EGFW.tagRef_IN_List, PortIndex, EGAPI.EGFW.tagRef_IN_IOPortList, i, STATE.Timeout, ref dwErrorStatus);
+					fnTagWriteInThreadLastErr(trdInfo.usID, dwErrorStatus);
 				}
 
 				fnUpdateIdc(trdInfo, status, EDGECONST.PROC_IO_MODE_IN);
@@ -520,7 +511,7 @@ namespace EdgeCode
 
 				EGAPI.EgTagWriteByEntry(trdInfo.pEntryThreadCnt, ++trdInfo.uiOpeCnt);
 
-				status = m_cbReadExAll((ushort)trdInfo.usID, EGAPI.EGFW.tagRef_IN_List, EGAPI.EGFW.tagRef_IN_IOPortList, STATE.Timeout, ref dwErrorStatus);
+				status = m_cbReadExAll(trdInfo.usID, EGAPI.EGFW.tagRef_IN_List, EGAPI.EGFW.tagRef_IN_IOPortList, STATE.Timeout, ref dwErrorStatus);
 				fnTagWriteInThreadLastErr(trdInfo.usID, dwErrorStatus);
 
 				fnUpdateIdc(trdInfo, status, EDGECONST.PROC_IO_MODE_IN);
@@ -551,7 +542,7 @@ namespace EdgeCode
 				// A new 8-byte buffer is used for each port or bit group, so values from one port
 				// never carry into the next.
 				byte[] woVal = new Byte[8];
-				PortIndex = (int)EGAPI.EGFW.tagRef_IN_IOPortList[i].Index;
+				PortIndex = EGAPI.EGFW.tagRef_IN_IOPortList[i].Index;
 
 				if (EGAPI.EGFW.tagRef_IN_IOPortList[i].BitUse > 0)
 				{
@@ -562,7 +553,7 @@ namespace EdgeCode
 					{
 						bit_size = 2;
 					}
-					bit_status = m_cbRead((ushort)trdInfo.usID, EGAPI.EGFW.tagRef_IN_List[PortIndex], ref woVal, bit_size, bit_size, EGAPI.EGFW.tagRef_IN_IOPortList[i], STATE.Timeout, ref dwErrorStatus);
+					bit_status = m_cbRead(trdInfo.usID, EGAPI.EGFW.tagRef_IN_List[PortIndex], ref woVal, bit_size, bit_size, EGAPI.EGFW.tagRef_IN_IOPortList[i], STATE.Timeout, ref dwErrorStatus);
 
 					fnTagWriteInThreadLastErr(trdInfo.usID, dwErrorStatus);
 					if (bit_status == 0)
@@ -576,12 +567,12 @@ namespace EdgeCode
 							fnGetBitData(ref bit_value, woVal, EGAPI.EGFW.tagRef_IN_IOPortList[i].BitPos);
 							EGAPI.EgTagWriteByEntry(EGAPI.EGFW.tagRef_IN_List[PortIndex].Entry, bit_value);
 
-							if (fnIsContinuousData(i, (int)EGAPI.EGFW.tagRef_IN_IOPortList.Count, EGAPI.EGFW.tagRef_IN_IOPortList) == false)
+							if (fnIsContinuousData(i, EGAPI.EGFW.tagRef_IN_IOPortList.Count, EGAPI.EGFW.tagRef_IN_IOPortList) == false)
 							{
 								break;
 							}
 							i++;
-							PortIndex = (int)EGAPI.EGFW.tagRef_IN_IOPortList[i].Index;
+							PortIndex = EGAPI.EGFW.tagRef_IN_IOPortList[i].Index;
 						}
 					}
 
@@ -589,7 +580,7 @@ namespace EdgeCode
 				}
 				else
 				{
-					bit_status = m_cbRead((ushort)trdInfo.usID, EGAPI.EGFW.tagRef_IN_List[PortIndex], ref woVal, (int)EGAPI.EGFW.tagRef_IN_List[PortIndex].Size, (int)EGAPI.EGFW.tagRef_IN_List[PortIndex].Size, EGAPI.EGFW.tagRef_IN_IOPortList[i], STATE.Timeout, ref dwErrorStatus);
+					bit_status = m_cbRead(trdInfo.usID, EGAPI.EGFW.tagRef_IN_List[PortIndex], ref woVal, EGAPI.EGFW.tagRef_IN_List[PortIndex].Size, EGAPI.EGFW.tagRef_IN_List[PortIndex].Size, EGAPI.EGFW.tagRef_IN_IOPortList[i], STATE.Timeout, ref dwErrorStatus);
 					fnTagWriteInThreadLastErr(trdInfo.usID, dwErrorStatus);
 					if (bit_status == 0)
 					{
@@ -645,7 +636,7 @@ namespace EdgeCode
 				sw.Start();
 
 				EGAPI.EgTagWriteByEntry(trdInfo.pEntryThreadCnt, ++trdInfo.uiOpeCnt);
-				status |= m_cbWriteExAll((ushort)trdInfo.usID, EGAPI.EGFW.tagRef_OUT_List, EGAPI.EGFW.tagRef_OUT_IOPortList, STATE.Timeout, ref dwErrorStatus);
+				status |= m_cbWriteExAll(trdInfo.usID, EGAPI.EGFW.tagRef_OUT_List, EGAPI.EGFW.tagRef_OUT_IOPortList, STATE.Timeout, ref dwErrorStatus);
 				fnTagWriteOutThreadLastErr(trdInfo.usID, dwErrorStatus);
 				fnUpdateIdc(trdInfo, status, EDGECONST.PROC_IO_MODE_OUT);
 
@@ -673,8 +664,8 @@ namespace EdgeCode
 				status = 0;
 				for (int i = 0; i < EGAPI.EGFW.tagRef_OUT_IOPortList.Count; i++)
 				{
-					PortIndex = (int)EGAPI.EGFW.tagRef_OUT_IOPortList[i].Index;
-					status |= m_cbWriteEx((ushort)trdInfo.usID, EGAPI.EGFW.tagRef_OUT_List, PortIndex, EGAPI.EGFW.tagRef_OUT_IOPortList, i, STATE.Timeout, ref dwErrorStatus);
+					PortIndex = EGAPI.EGFW.tagRef_OUT_IOPortList[i].Index;
+					status |= m_cbWriteEx(trdInfo.usID, EGAPI.EGFW.tagRef_OUT_List, PortIndex, EGAPI.EGFW.tagRef_OUT_IOPortList, i, STATE.Timeout, ref dwErrorStatus);
 					fnTagWriteOutThreadLastErr(trdInfo.usID, dwErrorStatus);
 				}
 
@@ -703,7 +694,7 @@ namespace EdgeCode
 			for (int i = 0; i < EGAPI.EGFW.tagRef_OUT_IOPortList.Count; i++)
 			{
 				byte[] woVal = new Byte[8];
-				PortIndex = (int)EGAPI.EGFW.tagRef_OUT_IOPortList[i].Index;
+				PortIndex = EGAPI.EGFW.tagRef_OUT_IOPortList[i].Index;
 
 				if (EGAPI.EGFW.tagRef_OUT_IOPortList[i].BitUse > 0)
 				{
@@ -715,7 +706,7 @@ namespace EdgeCode
 
 					// The current word is read first, so bits not covered by output tags keep the
 					// device's existing values when the word is written back.
-					bit_status = m_cbRead((ushort)trdInfo.usID, EGAPI.EGFW.tagRef_OUT_List[PortIndex], ref woVal, bit_size, bit_size, EGAPI.EGFW.tagRef_OUT_IOPortList[i], STATE.Timeout, ref dwErrorStatus);
+					bit_status = m_cbRead(trdInfo.usID, EGAPI.EGFW.tagRef_OUT_List[PortIndex], ref woVal, bit_size, bit_size, EGAPI.EGFW.tagRef_OUT_IOPortList[i], STATE.Timeout, ref dwErrorStatus);
 
 					fnTagWriteOutThreadLastErr(trdInfo.usID, dwErrorStatus);
 					if (bit_status == 0)
@@ -734,19 +725,19 @@ namespace EdgeCode
 								bit_status = EDGECONST.CB_STS_FATALERR;
 								break;
 							}
-							if (fnIsContinuousData(i, (int)EGAPI.EGFW.tagRef_OUT_IOPortList.Count, EGAPI.EGFW.tagRef_OUT_IOPortList) == false)
+							if (fnIsContinuousData(i, EGAPI.EGFW.tagRef_OUT_IOPortList.Count, EGAPI.EGFW.tagRef_OUT_IOPortList) == false)
 							{
 								break;
 							}
 							i++;
-							PortIndex = (int)EGAPI.EGFW.tagRef_OUT_IOPortList[i].Index;
+							PortIndex = EGAPI.EGFW.tagRef_OUT_IOPortList[i].Index;
 						}
 
 						// The write goes out when OutputDifferentFlag is 0 or when woVal differs
 						// from the last value sent. OldVal is then updated.
 						if ((STATE.OutputDifferentFlag == 0) || !eWrapCls.fnIsEqualObj(woVal, EGAPI.EGFW.tagRef_OUT_List[PortIndex].OldVal))
 						{
-							status |= m_cbWrite((ushort)trdInfo.usID, EGAPI.EGFW.tagRef_OUT_List[PortIndex], woVal, bit_size, EGAPI.EGFW.tagRef_OUT_IOPortList[i], STATE.Timeout, ref dwErrorStatus);
+							status |= m_cbWrite(trdInfo.usID, EGAPI.EGFW.tagRef_OUT_List[PortIndex], woVal, bit_size, EGAPI.EGFW.tagRef_OUT_IOPortList[i], STATE.Timeout, ref dwErrorStatus);
 							fnTagWriteOutThreadLastErr(trdInfo.usID, dwErrorStatus);
 							EGAPI.EGFW.tagRef_OUT_List[PortIndex].OldVal = woVal;
 						}
@@ -764,7 +755,7 @@ namespace EdgeCode
 					if (bit_status == 0)
 					{
 						woVal = (byte[])woObjVal;
-						status |= m_cbWrite((ushort)trdInfo.usID, EGAPI.EGFW.tagRef_OUT_List[PortIndex], woVal, EGAPI.EGFW.tagRef_OUT_List[PortIndex].Size, EGAPI.EGFW.tagRef_OUT_IOPortList[i], STATE.Timeout, ref dwErrorStatus);
+						status |= m_cbWrite(trdInfo.usID, EGAPI.EGFW.tagRef_OUT_List[PortIndex], woVal, EGAPI.EGFW.tagRef_OUT_List[PortIndex].Size, EGAPI.EGFW.tagRef_OUT_IOPortList[i], STATE.Timeout, ref dwErrorStatus);
 						fnTagWriteOutThreadLastErr(trdInfo.usID, dwErrorStatus);
 					}
 				}
@@ -1304,8 +1295,7 @@ namespace EdgeCode
 				STATE.SetInitStatus(EDGECONST.INIT_STS_INIT);
 
 				//EG-APIを初期化
-				RTedge.edge_API.EDGECONFIG EG_Config = new RTedge.edge_API.EDGECONFIG();
-				EG_Config = this.EGAPI.EDGE_CONFIG_DEFAULT;
+				RTedge.edge_API.EDGECONFIG EG_Config = this.EGAPI.EDGE_CONFIG_DEFAULT;
 				EG_Config.mInstMessFunc = new RTedge.edge_API.InstanceMessageHandler(this.MsgHandler);
 				status = EGAPI.EgInit(EG_Config);
 				if (0 != status)
@@ -1336,7 +1326,7 @@ namespace EdgeCode
 				}
 
 				// ユーザー dll init
-				if (0 == m_cbInit((String)HiApiName, ref dwStatus, STATE.Timeout))
+				if (0 == m_cbInit(HiApiName, ref dwStatus, STATE.Timeout))
 				{
 					// コールバック関数ポインター設定
 					m_cbConnectChk = mEgFwDesc.cb_ConnectChk;
@@ -1362,12 +1352,10 @@ namespace EdgeCode
 				}
 
 				mThreadAutoTS = new CancellationTokenSource();
-				CancellationToken mThreadAutoToken = mThreadAutoTS.Token;
-				ThreadAutoCycle(mThreadAutoToken);
+				ThreadAutoCycle(mThreadAutoTS.Token);
 
 				mConnectChkTS = new CancellationTokenSource();
-				CancellationToken mConnectChkToken = mConnectChkTS.Token;
-				ThreadConnectChk(mConnectChkToken);
+				ThreadConnectChk(mConnectChkTS.Token);
 
 				fnTagWriteStatus(EDGECONST.SERVICE_UP);
 

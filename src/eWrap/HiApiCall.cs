@@ -144,7 +144,7 @@ namespace eWrap
                 }
                 else
                 {
-                    raOffset = (uint)tagRef_IN_IOPorts[i].Offset;
+                    raOffset = tagRef_IN_IOPorts[i].Offset;
                     raLength = tagRefs_IN[ipIdx].Size;
                     raBuffer = new byte[raLength];
                  

@@ -137,7 +137,7 @@ namespace eWrap
                 {
                     // In address mode the buffer is allocated here and filled by the library
                     // through the ref parameter.
-                    RdAddress = (uint)tagRef_IN_IOPorts[IndexIOPort].Offset;
+                    RdAddress = tagRef_IN_IOPorts[IndexIOPort].Offset;
                     RdSize = tagRefs_IN[IndexTagRef].Size;
                     TmpBuff = new byte[RdSize];
                 }
@@ -152,7 +152,7 @@ namespace eWrap
                 {
                     // The tag's Type picks the conversion from raw bytes at offset 0; a null
                     // result means the bytes could not form that type.
-                    object ChgData = egCommonFunc.GetTagAnyData(TmpBuff, (EGDEFINE.egTagDataType)(int)tagRefs_IN[IndexTagRef].Type, 0);
+                    object ChgData = egCommonFunc.GetTagAnyData(TmpBuff, (EGDEFINE.egTagDataType)tagRefs_IN[IndexTagRef].Type, 0);
                     if (ChgData != null)
                     {
                         // The status becomes the tag-write result, so a successful read can still
@@ -161,7 +161,7 @@ namespace eWrap
                     }
                     else
                     {
-                        dwAPIStatus = (uint)eWrap.eWrapCls.EW_ILLEGALDATA;
+                        dwAPIStatus = EW_ILLEGALDATA;
                     }
                 }
 
@@ -238,7 +238,7 @@ namespace eWrap
                         return (fnRetValue(dwAPIStatus));
                     }
                     TmpBuff = (byte[])TagVal;
-                    WrAddress = (uint)tagRef_OUT_IOPorts[IndexIOPort].Offset;
+                    WrAddress = tagRef_OUT_IOPorts[IndexIOPort].Offset;
                     WrSize = tagRefs_OUT[IndexTagRef].Size;
                 }
 

@@ -181,7 +181,7 @@ namespace eWrap
 
 
                         // edgeのプロパティがReadになっていたらデータはアクセスされているのでそのまま使用する
-                        uint ResAddressOffset = (uint)tagRef_IN_IOPorts[j].Offset; // Offsetは暫定処理
+                        uint ResAddressOffset = tagRef_IN_IOPorts[j].Offset; // Offsetは暫定処理
                         uint ResSize = tagRefs_IN[ResIndex].Size;
                         byte[] outputbuffer = new byte[ResSize];
 
@@ -336,7 +336,7 @@ namespace eWrap
                 {
                     // The text is joined as "name=value|name=value" in shift_jis, which is the
                     // same format and encoding the read side parses.
-                    byte[] outBuf = (byte[])Encoding.GetEncoding("shift_jis").GetBytes(strbuf);
+                    byte[] outBuf = Encoding.GetEncoding("shift_jis").GetBytes(strbuf);
                     dwAPIStatus = dyRsiClass.fnWrite(EDGE_IO_OUTPUT, ref outBuf, (uint)outBuf.Length, dwTimeout);
                     OpenRet |= fnRetValue(dwAPIStatus);
                 }
