@@ -142,7 +142,7 @@ namespace eWrap
                     // 自分用リストに入れ込む
                     if (strRead.Length > 0)
                     {
-                        String[] itemsKvp = ItemValues.StringSplitOptions(strRead.ToString(), '|');
+                        String[] itemsKvp = strRead.ToString().Split('|');
                         foreach (String itemKvp in itemsKvp)
                         {
                             // Only the first two parts are kept. "A=x=y" stores "x", and an item
@@ -507,20 +507,6 @@ namespace eWrap
                 LOG(edge_FW.EG_LOG_ERR, System.Reflection.MethodBase.GetCurrentMethod().Name + " : " + ex.Message);
             }
             return OpenRet;
-        }
-
-
-
-
-        /// <summary>
-        /// This is a thin wrapper over String.Split. Empty items between separators are kept.
-        /// </summary>
-        public class ItemValues
-        {
-            public static String[] StringSplitOptions(String settings, Char separator)
-            {
-                return settings.Split(separator);
-            }
         }
     }
 }
