@@ -765,7 +765,7 @@ namespace EdgeCode
 			sw.Stop(trdInfo);
 		}
 
-		public void fnUpdateIdc(IO_TRDINFO trdInfo, int cbRet, int PROC_MODE)
+		public void fnUpdateIdc(IO_TRDINFO trdInfo, int cbRet, int ioMode)
 		{
 			try
 			{
@@ -786,7 +786,7 @@ namespace EdgeCode
 				}
 				else if (cbRet == 0)
 				{
-					if (PROC_MODE == EDGECONST.PROC_IO_MODE_IN)
+					if (ioMode == EDGECONST.PROC_IO_MODE_IN)
 					{
 						fnTagWriteInThreadLastErr(trdInfo.usID, 0);
 					}

@@ -106,17 +106,17 @@ namespace eWrap
                     string apiDataset = tagRefs_IN[ipIdx].Address;
 
                     // Dataset Size
-                    int apiStatus = EGAPI.EgDatasetGetSize(apiDataset);
+                    int datasetSize = EGAPI.EgDatasetGetSize(apiDataset);
                     // A size of zero is treated as an unknown dataset, and the method returns
                     // before any read is done.
-                    if (apiStatus == 0)
+                    if (datasetSize == 0)
                     {
                       dwAPIStatus = EW_DATASET_NOTFOUND;
                       return EG_STS_BTH_ERR;
                     }
 
                     // [2byte] Receive Size + Receive Data
-                    byte[] tmpBuffer = new byte[apiStatus + 2];
+                    byte[] tmpBuffer = new byte[datasetSize + 2];
               
                     // The driver reads into a buffer two bytes longer than the dataset because the
                     // stream starts with a 2-byte receive size, and reads the whole of it. With a
@@ -129,14 +129,14 @@ namespace eWrap
 
                     if (dwAPIStatus == 0)
                     {
-                      byte[] apiBuffer = new byte[apiStatus];
+                      byte[] apiBuffer = new byte[datasetSize];
 
                       // The 2-byte size prefix is skipped so the dataset gets only the payload,
                       // for example bytes 2..101 of a 102-byte buffer when the dataset is 100
                       // bytes.
-                      Array.Copy(tmpBuffer, 2, apiBuffer, 0, apiStatus);
+                      Array.Copy(tmpBuffer, 2, apiBuffer, 0, datasetSize);
 
-                      dwAPIStatus = (uint)EGAPI.EgDatasetSetBinary(apiDataset, apiBuffer, (uint)apiStatus);
+                      dwAPIStatus = (uint)EGAPI.EgDatasetSetBinary(apiDataset, apiBuffer, (uint)datasetSize);
                       ret |= fnRetValue(dwAPIStatus);
 
                       isDatasetRead = true;
@@ -210,24 +210,24 @@ namespace eWrap
                     string apiDataset = tagRefs_OUT[opIdx].Address;
 
                     // Dataset Size
-                    int apiStatus = EGAPI.EgDatasetGetSize(apiDataset);
-                    if (apiStatus == 0)
+                    int datasetSize = EGAPI.EgDatasetGetSize(apiDataset);
+                    if (datasetSize == 0)
                     {
                       dwAPIStatus = EW_DATASET_NOTFOUND;
                       return EG_STS_BTH_ERR;
                     }
 
-                    byte[] apiBuffer = new byte[apiStatus];
+                    byte[] apiBuffer = new byte[datasetSize];
 
                     // DataSet -> Array[]
-                    dwAPIStatus = (uint)EGAPI.EgDatasetGetBinary(apiDataset, apiBuffer, (uint)apiStatus);
+                    dwAPIStatus = (uint)EGAPI.EgDatasetGetBinary(apiDataset, apiBuffer, (uint)datasetSize);
                     ret |= fnRetValue(dwAPIStatus);
 
                     if (dwAPIStatus == 0)
                     {
                       // The dataset is sent only if it was copied out with status 0, so a failed
                       // read never sends a stale buffer.
-                      dwAPIStatus = dyRsiClass.HiWriteOffset(TCP_SEND_OFFSET, ref apiBuffer, (uint)apiStatus, dwTimeout); // offset + write
+                      dwAPIStatus = dyRsiClass.HiWriteOffset(TCP_SEND_OFFSET, ref apiBuffer, (uint)datasetSize, dwTimeout); // offset + write
                     
                         ret |= fnRetValue(dwAPIStatus);
 

@@ -80,8 +80,8 @@ namespace eWrap
                     ClassFullName = typ.FullName;
                     if (ClassFullName.Contains("."))
                     {
-                        int gb = ClassFullName.LastIndexOf(".");
-                        if (ClassFullName.Substring(gb + 1) == HIAPI_RSI_CLASSNAME)
+                        int lastDot = ClassFullName.LastIndexOf(".");
+                        if (ClassFullName.Substring(lastDot + 1) == HIAPI_RSI_CLASSNAME)
                         {
                             break;
                         }
@@ -366,10 +366,10 @@ namespace eWrap
         {
             try
             {
-                Object v0 = new object();
-                if (EGAPI.EgTagGetProperty(TagName, "Address", ref v0) == 0)
+                Object value = new object();
+                if (EGAPI.EgTagGetProperty(TagName, "Address", ref value) == 0)
                 {
-                    stValue = (string)v0;
+                    stValue = (string)value;
                 }
                 else
                 {

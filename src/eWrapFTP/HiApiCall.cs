@@ -300,16 +300,16 @@ namespace eWrap
         {
             try
             {
-              object dummyObj = new object();
+              object value = new object();
               // The config is rebuilt from scratch on every call; a property that is unreadable or
               // off is simply omitted.
               apiConfig = "";
 
               // A mode is on only when the tag reads successfully and its text is "1" or "true",
               // in any letter case; anything else leaves it off.
-              if (EGAPI.EgTagRead(PROP_MYSERV_ASCIIMODE, ref dummyObj) == 0)
+              if (EGAPI.EgTagRead(PROP_MYSERV_ASCIIMODE, ref value) == 0)
               {
-                 if (String.Compare(dummyObj.ToString(), "1", true) == 0 || String.Compare(dummyObj.ToString(), "true", true) == 0)
+                 if (String.Compare(value.ToString(), "1", true) == 0 || String.Compare(value.ToString(), "true", true) == 0)
                  {
                     fnAddString(ref apiConfig, ARG_ASCII_MODE);
                  }
@@ -317,24 +317,24 @@ namespace eWrap
 
              // The same object is reused across reads, so each check depends on EgTagRead
              // succeeding before the value is trusted.
-             if (EGAPI.EgTagRead(PROP_MYSERV_PASVMODE, ref dummyObj) == 0)
+             if (EGAPI.EgTagRead(PROP_MYSERV_PASVMODE, ref value) == 0)
                    {
-                       if (String.Compare(dummyObj.ToString(), "1", true) == 0 || String.Compare(dummyObj.ToString(), "true", true) == 0)
+                       if (String.Compare(value.ToString(), "1", true) == 0 || String.Compare(value.ToString(), "true", true) == 0)
                        {
                            fnAddString(ref apiConfig, ARG_PASV_MODE);
                        }
                    }
 
-             if (EGAPI.EgTagRead(PROP_MYSERV_SSLMODE, ref dummyObj) == 0)
+             if (EGAPI.EgTagRead(PROP_MYSERV_SSLMODE, ref value) == 0)
                    {
-                       if (String.Compare(dummyObj.ToString(), "1", true) == 0 || String.Compare(dummyObj.ToString(), "true", true) == 0)
+                       if (String.Compare(value.ToString(), "1", true) == 0 || String.Compare(value.ToString(), "true", true) == 0)
                        {
                            fnAddString(ref apiConfig, ARG_SSL_MODE);
                        }
                    }
-             if (EGAPI.EgTagRead(PROP_MYSERV_KEEPALIVEMODE, ref dummyObj) == 0)
+             if (EGAPI.EgTagRead(PROP_MYSERV_KEEPALIVEMODE, ref value) == 0)
                    {
-                       if (String.Compare(dummyObj.ToString(), "1", true) == 0 || String.Compare(dummyObj.ToString(), "true", true) == 0)
+                       if (String.Compare(value.ToString(), "1", true) == 0 || String.Compare(value.ToString(), "true", true) == 0)
                        {
                            fnAddString(ref apiConfig, ARG_KEEPALIVE_MODE);
                        }

@@ -123,8 +123,8 @@ namespace eWrap
                 Dictionary<string, string> listQueryValueEx = new Dictionary<string, string>();
 
                 // HiAPIからReadデータを取得
-                byte[] srrReadbuf = new byte[0x2000];
-                dwAPIStatus = dyRsiClass.fnRead(EDGE_IO_INPUT, ref srrReadbuf, 0, NO_WAIT);
+                byte[] readBuffer = new byte[0x2000];
+                dwAPIStatus = dyRsiClass.fnRead(EDGE_IO_INPUT, ref readBuffer, 0, NO_WAIT);
 
                 // A timeout on the input read counts as "no new data", not as an error. The status
                 // is reset to OK so the per-tag loop still runs, and the text map stays empty.
@@ -133,7 +133,7 @@ namespace eWrap
                     dwAPIStatus = edge_FW.EG_RETURN_OK;
 
                     // 取得データをmsg化
-                    String strReadbuf = Encoding.GetEncoding("shift_jis").GetString(srrReadbuf);
+                    String strReadbuf = Encoding.GetEncoding("shift_jis").GetString(readBuffer);
                     // The buffer is a fixed 0x2000 bytes, and the unused tail decodes as NUL
                     // characters. Trimming them keeps the last value free of trailing NULs. For
                     // example, "A=1|B=2\0\0…" becomes "A=1|B=2".
@@ -158,7 +158,7 @@ namespace eWrap
                 }
 
                 // ローカル変数定義
-                uint OpenRet = edge_FW.EG_RETURN_OK;
+                uint ret = edge_FW.EG_RETURN_OK;
                 int ResIndex;
                 bool IsIOPortValied = false;
 
@@ -224,11 +224,11 @@ namespace eWrap
 
                     // Each tag's status is OR-ed into the result, so one failing tag makes the
                     // whole call report failure while the rest of the tags are still processed.
-                    OpenRet |= fnRetValue(dwAPIStatus);
+                    ret |= fnRetValue(dwAPIStatus);
 
 
                 }
-                return OpenRet;
+                return ret;
             }
             catch (Exception ex)
             {
@@ -257,7 +257,7 @@ namespace eWrap
                 }
 
                 // ローカル変数定義
-                uint OpenRet = edge_FW.EG_RETURN_OK;
+                uint ret = edge_FW.EG_RETURN_OK;
                 int ResIndex;
                 bool IsIOPortValied = false;
                 String strbuf = "";
@@ -325,7 +325,7 @@ namespace eWrap
                             }
                         }
 
-                        OpenRet |= fnRetValue(dwAPIStatus);
+                        ret |= fnRetValue(dwAPIStatus);
                     }
 
                 }
@@ -338,9 +338,9 @@ namespace eWrap
                     // same format and encoding the read side parses.
                     byte[] outBuf = Encoding.GetEncoding("shift_jis").GetBytes(strbuf);
                     dwAPIStatus = dyRsiClass.fnWrite(EDGE_IO_OUTPUT, ref outBuf, (uint)outBuf.Length, dwTimeout);
-                    OpenRet |= fnRetValue(dwAPIStatus);
+                    ret |= fnRetValue(dwAPIStatus);
                 }
-                return OpenRet;
+                return ret;
 
             }
             catch (Exception ex)
@@ -454,7 +454,7 @@ namespace eWrap
         /// </summary>
         public uint fnTagWrite(EgHgTagRef edgetag, string strValue)
         {
-            uint OpenRet = edge_FW.EG_RETURN_OK;
+            uint ret = edge_FW.EG_RETURN_OK;
             try
             {
                 switch (edgetag.Type)
@@ -464,40 +464,40 @@ namespace eWrap
                         {   // 文字列型ならBoolに変換
                             // Convert.ToBoolean accepts only "True" or "False" in any case. Any
                             // other text falls through to the numeric path below.
-                            OpenRet = (uint)EGAPI.EgTagWriteByEntry(edgetag.Entry, Convert.ToBoolean(strValue));
+                            ret = (uint)EGAPI.EgTagWriteByEntry(edgetag.Entry, Convert.ToBoolean(strValue));
                         }
                         catch// booleanに変換出来なければshiftJISからShortに変換
                         {   // boolean = Shortで 0以外を true としてはいる。
                             // A numeric value is treated as true when it is nonzero. For example,
                             // "2" gives true and "0" gives false. Text that is not a number throws
                             // here and is caught by the outer handler.
-                            OpenRet = (uint)EGAPI.EgTagWriteByEntry(edgetag.Entry, Convert.ToInt16(strValue) == 0 ? false : true);
+                            ret = (uint)EGAPI.EgTagWriteByEntry(edgetag.Entry, Convert.ToInt16(strValue) == 0 ? false : true);
 
                         }
                         break;
                     case edge_FW.EG_ITEM_SINT:
-                        OpenRet = (uint)EGAPI.EgTagWriteByEntry(edgetag.Entry, Convert.ToSByte(strValue));
+                        ret = (uint)EGAPI.EgTagWriteByEntry(edgetag.Entry, Convert.ToSByte(strValue));
                         break;
                     case edge_FW.EG_ITEM_USINT:
-                        OpenRet = (uint)EGAPI.EgTagWriteByEntry(edgetag.Entry, Convert.ToByte(strValue));
+                        ret = (uint)EGAPI.EgTagWriteByEntry(edgetag.Entry, Convert.ToByte(strValue));
                         break;
                     case edge_FW.EG_ITEM_INT:
-                        OpenRet = (uint)EGAPI.EgTagWriteByEntry(edgetag.Entry, Convert.ToInt16(strValue));
+                        ret = (uint)EGAPI.EgTagWriteByEntry(edgetag.Entry, Convert.ToInt16(strValue));
                         break;
                     case edge_FW.EG_ITEM_UINT:
-                        OpenRet = (uint)EGAPI.EgTagWriteByEntry(edgetag.Entry, Convert.ToUInt16(strValue));
+                        ret = (uint)EGAPI.EgTagWriteByEntry(edgetag.Entry, Convert.ToUInt16(strValue));
                         break;
                     case edge_FW.EG_ITEM_DINT:
-                        OpenRet = (uint)EGAPI.EgTagWriteByEntry(edgetag.Entry, Convert.ToInt32(strValue));
+                        ret = (uint)EGAPI.EgTagWriteByEntry(edgetag.Entry, Convert.ToInt32(strValue));
                         break;
                     case edge_FW.EG_ITEM_UDINT:
-                        OpenRet = (uint)EGAPI.EgTagWriteByEntry(edgetag.Entry, Convert.ToUInt32(strValue));
+                        ret = (uint)EGAPI.EgTagWriteByEntry(edgetag.Entry, Convert.ToUInt32(strValue));
                         break;
                     case edge_FW.EG_ITEM_REAL:
-                        OpenRet = (uint)EGAPI.EgTagWriteByEntry(edgetag.Entry, Convert.ToSingle(strValue));
+                        ret = (uint)EGAPI.EgTagWriteByEntry(edgetag.Entry, Convert.ToSingle(strValue));
                         break;
                     case edge_FW.EG_ITEM_LREAL:
-                        OpenRet = (uint)EGAPI.EgTagWriteByEntry(edgetag.Entry, Convert.ToDouble(strValue));
+                        ret = (uint)EGAPI.EgTagWriteByEntry(edgetag.Entry, Convert.ToDouble(strValue));
                         break;
                 }
 
@@ -506,7 +506,7 @@ namespace eWrap
             {
                 LOG(edge_FW.EG_LOG_ERR, System.Reflection.MethodBase.GetCurrentMethod().Name + " : " + ex.Message);
             }
-            return OpenRet;
+            return ret;
         }
     }
 }
